@@ -1,0 +1,11 @@
+using solvetra.BrowserDetect.Browsers;
+
+namespace solvetra.BrowserDetect.BrowsersDownload
+{
+    interface IBrowserDownload
+    {
+        bool download();
+        bool install();
+
+    }
+}

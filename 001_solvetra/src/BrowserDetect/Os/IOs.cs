@@ -1,0 +1,7 @@
+namespace solvetra.BrowserDetect.Os
+{
+    public interface IOs
+    {
+        string type();
+    }
+}

@@ -1,0 +1,7 @@
+namespace solvetra
+{
+    public interface IProject
+    {
+        void Start();
+    }
+}

@@ -1,0 +1,376 @@
+using System;
+using System.Collections.Generic;
+using System.Data.Sql;
+using System.Data.SqlClient;
+using System.Net;
+using System.Net.Http;
+using System.Text;
+using System.Xml;
+using telviRio.integrator;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace telviRio
+{
+    /// <summary>
+    /// This is abstract base class for all ERP integrator controllers. Shared methods and properties are declared here
+    /// </summary>
+    public abstract class BaseERPIntegratorController
+    {
+        public string k24Login { get; set; }
+        public string k24Pass { get; set; }
+        public string accountUrl { get; set; }
+        public string k24Url { get; set; }
+        public string invoiceUrl { get; set; }
+        public string erpName { get; set; }
+
+
+
+        #region tmp
+        internal abstract string getConnectionString();
+        #endregion
+
+        protected string bearer;
+        public List<K24Person> k24Clients;
+        public List<K24Person> erpCompanies;
+        public List<K24Person> matchedList;
+        public List<K24Person> unmatchedList = new List<K24Person>();
+        public CalviTroServerService calviTroServerService;
+        private XmlDocument doc;
+
+        protected string getWorkingDir()
+        {
+            string workingDir = System.IO.Path.Combine(
+            Environment.GetEnvironmentVariable("USERPROFILE"),
+                    "Documents",
+                    $"k24{erpName}");
+            if (!System.IO.Directory.Exists(workingDir))
+            {
+                System.IO.Directory.CreateDirectory(workingDir);
+            }
+            return workingDir;
+        }
+
+        public Dictionary<string, string> getDBConnectionParams()
+        {
+            Dictionary<string, string> connectionParams = new Dictionary<string, string>();
+            var configPath = getWorkingDir() + @"\config.xml";
+            if (System.IO.File.Exists(configPath))
+            {
+
+                XmlDocument config = new XmlDocument();
+                config.XmlResolver = null;
+                config.Load(configPath);
+                XmlNode connStringNode = config.SelectSingleNode("/config/auth/" + erpName + "db");
+
+                if (connStringNode != null)
+                {
+                    foreach (var part in connStringNode.InnerText.Split(';'))
+                    {
+                        if (!string.IsNullOrWhiteSpace(part))
+                        {
+                            var keyValue = part.Split(new[] { '=' }, 2);
+                            if (keyValue.Length == 2)
+                            {
+                                var key = keyValue[0].Trim();
+                                var value = keyValue[1].Trim();
+                                connectionParams[key] = value;
+                            }
+                        }
+                    }
+
+                    return connectionParams;
+                }
+            }
+
+            return null;
+        }
+
+        /// <summary>
+        /// Authorize in K24
+        /// </summary>
+        /// <param name="callback"></param>
+        /// <exception cref="Exception"></exception>
+        protected internal void AuthorizeInK24(Action callback)
+        {
+            try
+            {
+                var request = (HttpWebRequest)WebRequest.Create($"{accountUrl}/api/login");
+                request.Method = "POST";
+                request.ContentType = "application/json";
+                request.Headers.Add("appName", "calvitro_id");
+
+                // JWT body
+                var requestBody = JsonConvert.SerializeObject(new Dictionary<string, string> { { "username", k24Login ?? "" }, { "password", k24Pass ?? "" } });
+                var byteArray = Encoding.UTF8.GetBytes(requestBody);
+                request.ContentLength = byteArray.Length;
+
+                using (var dataStream = request.GetRequestStream())
+                {
+                    dataStream.Write(byteArray, 0, byteArray.Length);
+                }
+
+                using (var response = (HttpWebResponse)request.GetResponse())
+                using (var reader = new System.IO.StreamReader(response.GetResponseStream()))
+                {
+                    var responseText = reader.ReadToEnd();
+                    var jsonResponse = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, string>>(responseText);
+
+                    if (jsonResponse.ContainsKey("token_type") && jsonResponse.ContainsKey("access_token"))
+                    {
+                        bearer = $"{jsonResponse["token_type"]} {jsonResponse["access_token"]}";
+                        callback();
+                    }
+                    else
+                    {
+                        throw new Exception("Nieprawidłowy format odpowiedzi z logowania.");
+                    }
+                }
+            }
+            catch (WebException webEx)
+            {
+                throw new Exception("Błąd logowania do konta fillup.", webEx);
+            }
+            catch (Exception e)
+            {
+                throw new Exception(e.Message);
+            }
+        }
+
+        /// <summary>
+        /// Get K24 Clients
+        /// </summary>
+        /// <returns></returns>
+        /// <exception cref="Exception"></exception>
+        protected internal List<K24Person> getK24Clients()
+        {
+            List<K24Person> k24persons = new List<K24Person>();
+            try
+            {
+                var request = (HttpWebRequest)WebRequest.Create($"{k24Url}/api/clients/list");
+                request.Method = "GET";
+                request.Headers.Add("Authorization", bearer);
+                request.Headers.Add("appName", "calvitro_id");
+                request.ContentType = "application/json";
+
+                using (var response = (HttpWebResponse)request.GetResponse())
+                using (var stream = response.GetResponseStream())
+                using (var reader = new System.IO.StreamReader(stream))
+                {
+                    var responseText = reader.ReadToEnd();
+                    var jsonResponse = Newtonsoft.Json.Linq.JObject.Parse(responseText);
+
+                    if (jsonResponse.TryGetValue("items", out var items))
+                    {
+                        foreach (var item in items)
+                        {
+                            string mail = item["email"]?.ToString() ?? "";
+                            string name = item["companyName"]?.ToString() ?? "";
+                            string nip = item["nip"]?.ToString() ?? "";
+                            string profileId = item["profileId"]?.ToString() ?? "";
+
+                            if (!string.IsNullOrEmpty(nip) && !string.IsNullOrEmpty(profileId))
+                            {
+                                k24persons.Add(new K24Person
+                                {
+                                    email = mail,
+                                    name = name,
+                                    NIP = nip,
+                                    profileId = profileId
+                                });
+                            }
+                        }
+                    }
+                }
+            }
+            catch (WebException webEx)
+            {
+                if (webEx.Response == null)
+                {
+                    throw new Exception($"Błąd pobierania klientów z API: {webEx.Message}", webEx);
+                }
+                using (var response = (HttpWebResponse)webEx.Response)
+                using (var stream = response.GetResponseStream())
+                using (var reader = new System.IO.StreamReader(stream))
+                {
+                    string errorResponse = reader.ReadToEnd();
+                    throw new Exception($"Błąd pobierania klientów z API: {errorResponse}", webEx);
+                }
+            }
+            return k24persons;
+        }
+
+        /// <summary>
+        /// Fetch Tokens for Profile IDs
+        /// </summary>
+        protected internal void fetchTokensForProfileIds()
+        {
+            List<string> profileIds = new List<string>();
+            foreach (var client in k24Clients)
+            {
+                if (!string.IsNullOrEmpty(client.profileId))
+                {
+                    profileIds.Add(client.profileId);
+                }
+            }
+
+            using (var client = new HttpClient())
+            {
+                client.DefaultRequestHeaders.TryAddWithoutValidation("Authorization", bearer);
+                client.DefaultRequestHeaders.TryAddWithoutValidation("appName", "calvitro_id");
+
+                var requestData = new Dictionary<string, List<string>> { { "profiles", profileIds } };
+                try
+                {
+                    var content = new StringContent(JsonConvert.SerializeObject(requestData), Encoding.UTF8, "application/json");
+                    var response = client.PostAsync($"{invoiceUrl}/api/common/tenants/pat-tokens", content).Result;
+                    if (!response.IsSuccessStatusCode)
+                    {
+                        throw new Exception($"Błąd podczas pobierania tokenów: {response.StatusCode}");
+                    }
+
+                    var resultJson = response.Content.ReadAsStringAsync().Result;
+                    var tokens = JsonConvert.DeserializeObject<Dictionary<string, string>>(resultJson);
+
+                    // Przypisanie tokenów do odpowiednich klientów
+                    foreach (var person in this.k24Clients)
+                    {
+                        if (!string.IsNullOrEmpty(person.profileId) && tokens.TryGetValue(person.profileId, out var eat))
+                        {
+                            person.eat = eat;
+                        }
+                    }
+                }
+                catch (Exception e)
+                {
+                    throw new Exception($"Błąd w fetchTokensForProfileIds", e);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Match ERP companies with K24 clients
+        /// </summary>
+        /// <param name="sourceList"></param>
+        public void matchERPK24Companies(List<K24Person> sourceList)
+        {
+            this.unmatchedList = new List<K24Person>();
+
+            var k24PersonDict = new Dictionary<string, K24Person>();
+            foreach (var person in this.k24Clients)
+            {
+                k24PersonDict[person.NIP] = new K24Person
+                {
+                    NIP = person.NIP,
+                    name = person.name,
+                    email = person.email,
+                    profileId = person.profileId,
+                    eat = person.eat
+                };
+            }
+
+            this.matchedList = new List<K24Person>();
+
+            foreach (var erpPerson in sourceList)
+            {
+                var nipTmp = DataUtil.SanitizeNIP(erpPerson.NIP, false);
+                if (k24PersonDict.TryGetValue(nipTmp, out var k24Person))
+                {
+                    var matchedPerson = new K24Person
+                    {
+                        NIP = k24Person.NIP,
+                        email = k24Person.email,
+                        profileId = k24Person.profileId,
+                        eat = k24Person.eat,
+                        erpId = erpPerson.erpId,
+                        name = erpPerson.name
+                    };
+
+                    this.matchedList.Add(matchedPerson);
+                }
+                else
+                {
+                    this.unmatchedList.Add(erpPerson);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Generate XML file
+        /// </summary>
+        public void generateConfigXml()
+        {
+            string configPath = System.IO.Path.Combine(getWorkingDir(), "config.xml");
+
+            // Tworzymy nowy dokument XML
+            doc = new XmlDocument();
+
+            // Tworzenie deklaracji XML
+            XmlDeclaration xmldecl = doc.CreateXmlDeclaration("1.0", "UTF-8", null);
+            doc.AppendChild(xmldecl);
+
+            // Tworzenie elementu <config>
+            XmlElement configNode = doc.CreateElement("config");
+            doc.AppendChild(configNode);
+
+            // Tworzenie elementu <auth>
+            XmlElement authNode = doc.CreateElement("auth");
+            configNode.AppendChild(authNode);
+
+            // Tworzenie elementu <calvitro-api>
+            XmlElement calvitroApiNode = doc.CreateElement("calvitro-api");
+            authNode.AppendChild(calvitroApiNode);
+
+            // Tworzenie elementu <url>
+            XmlElement urlNode = doc.CreateElement("url");
+            urlNode.InnerText = calviTroServerService.invoiceUrl; // Ustawianie wartości URL
+            calvitroApiNode.AppendChild(urlNode);
+
+            // Tworzenie elementu <{erpName}db>
+            XmlElement optimaDbNode = doc.CreateElement(erpName + "db");
+            optimaDbNode.InnerText = "Server=X; Integrated Security=True; Database=CDN_KNF_Konfiguracja"; // Przykład połączenia
+            authNode.AppendChild(optimaDbNode);
+
+            // Tworzenie elementu <clients>
+            XmlElement clientsNode = doc.CreateElement("clients");
+            configNode.AppendChild(clientsNode);
+
+            // Tworzenie elementu <syncDate>
+            XmlElement syncDateNode = doc.CreateElement("syncDate");
+            syncDateNode.InnerText = DateTime.Now.ToString("yyyy-MM-dd");
+            clientsNode.AppendChild(syncDateNode);
+
+            // Tworzenie elementu <list>
+            XmlElement listNode = doc.CreateElement("list");
+            clientsNode.AppendChild(listNode);
+
+            foreach (K24Person m in matchedList)
+            {
+                createClientXMLEntry(m, doc, listNode);
+            }
+
+            // Zapis do pliku .xml
+            doc.Save(configPath);
+        }
+
+        private void createClientXMLEntry(K24Person client, XmlDocument doc, XmlElement list)
+        {
+            XmlElement clientNode = doc.CreateElement("client");
+            list.AppendChild(clientNode);
+
+            XmlElement erpIdNode = doc.CreateElement(erpName + "-id");
+            erpIdNode.InnerText = client.erpId;
+            clientNode.AppendChild(erpIdNode);
+
+            //profileId
+            XmlElement profileIdNode = doc.CreateElement("profile-id");
+            profileIdNode.InnerText = client.profileId;
+            clientNode.AppendChild(profileIdNode);
+
+            //eat
+            XmlElement eatNode = doc.CreateElement("calvitro-api-token");
+            eatNode.InnerText = client.eat;
+            clientNode.AppendChild(eatNode);
+        }
+    }
+}
