@@ -1,19 +1,10 @@
 using telviRio;
-using solvetra.AutoUpdate;
-using EFI.Dialogs;
-using Emilia.Kernel.FileSystem.Resources;
-using Emilia.Kernel.Interface;
-using Emilia.Kernel.Interface.AutoUpdate;
-using Emilia.Kernel.Interface.Upload;
-using Emilia.Kernel.Interface.XMLValidation;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Net.Http;
 using System.Runtime.Remoting.Channels;
 using System.Web;
 using System.Windows.Forms.VisualStyles;
-using static telviRio.Dll;
-using static solvetra.Strony.Core;
 
 namespace solvetra
 {

@@ -1,4 +1,4 @@
-using telviRio.Services.Auth;
+using solvetra;
 using System.Windows.Forms;
 
 namespace telviRio
