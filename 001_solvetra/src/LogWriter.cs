@@ -32,7 +32,7 @@ namespace solvetra
             try
             {
                 if (ResultFilePath != "")
-                    File.WriteAllText(ResultFilePath, text, Encoding.UTF8);
+                    File.WriteAllText(ResultFilePath, text, new UTF8Encoding(false));
             }
             catch (Exception e)
             {

@@ -29,6 +29,8 @@ namespace telviRio
         protected override void OnHandleCreated(EventArgs e)
         {
             base.OnHandleCreated(e);
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                return; // user32's system menu exists only on Windows; Ctrl+Y still shows the browser
             IntPtr hMenu = GetSystemMenu(this.Handle, false);
             AppendMenu(hMenu, MF_SEPARATOR, 0, string.Empty);
             AppendMenu(hMenu, MF_STRING, SYSMENU_ABOUT_ID, "&Pokaż przeglądarkę");
