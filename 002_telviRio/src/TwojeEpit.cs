@@ -150,7 +150,7 @@ namespace telviRio
             {
                 WebBrowserExtended.stopOnError = false;
                 List<xmlObject> data = new List<xmlObject>();
-                logFilePath = "c:\\temp\\log.txt";
+                logFilePath = solvetra.LogWriter.LogFilePath;
                 try
                 {
                     serverSocket = new TcpListener(IPAddress.Loopback, port);
@@ -184,7 +184,7 @@ namespace telviRio
                 byte[] sendBytes = new byte[100000];
                 if (clientSocket.ReceiveBufferSize > 0)
                 {
-                    networkStream.Read(bytesFrom, 0, clientSocket.ReceiveBufferSize);
+                    networkStream.Read(bytesFrom, 0, bytesFrom.Length);
                     string dataFromClient = Encoding.UTF8.GetString(bytesFrom);
                     int idx = dataFromClient.IndexOf("$");
                     if (idx > -1)

@@ -1,4 +1,5 @@
 using System;
+using telviRio;
 
 namespace solvetra.ParamsParser
 {
