@@ -203,7 +203,7 @@ namespace telviRio.integrator
             }
         }
 
-        protected void ShowServerDataForm(ServerDataForm form, Func<object> callback)
+        protected void ShowServerDataForm(ServerDataForm form, Func<List<K24Person>> callback)
         {
          // Clearing the flag at the start of every attempt keeps a true value from an earlier
          // attempt from carrying over.
@@ -219,10 +219,8 @@ namespace telviRio.integrator
                 serverLogin = form.serverLogin;
                 serverPassword = form.serverPassword;
 
-                // The callback is cast to Func<List<K24Person>>, so it must really be one or the
-                // cast throws. A null result counts as a failed connection and reopens the form
-                // recursively.
-                controller.erpCompanies = WaitingForm.RunWithLoading("Łączenie z programem " + erpDisplayName, (Func<List<K24Person>>)callback);
+                // A null result counts as a failed connection and reopens the form recursively.
+                controller.erpCompanies = WaitingForm.RunWithLoading("Łączenie z programem " + erpDisplayName, callback);
 
                 if (controller.erpCompanies == null)
                 {

@@ -1,4 +1,4 @@
-using Softperience.eOptima.SDK;
+using telviRio;
 using System;
 using System.Collections.Generic;
 using System.IO;

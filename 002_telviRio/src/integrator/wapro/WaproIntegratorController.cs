@@ -147,7 +147,7 @@ namespace telviRio.integrator.wapro
                 string serializedDictionary = serializerForFile.Serialize(dataDictionary);
                 saveExchangeFileToWorkingDir(serializedDictionary, "import", profileId);
                 ImpExpLogWriter.LogWrite("Plik wymiany został zapisany poprawnie");
-                var serviceReq = new service.wapro.WaproK24Service(service.calviTroServerService.invoiceUrl, clientDataDictionary["pat"], profileId);
+                var serviceReq = new service.wapro.WaproK24Service(calviTroServerService.invoiceUrl, clientDataDictionary["pat"], profileId);
                 string responseString = serviceReq.SendWaproDataToK24(dataDictionary);
                 ImpExpLogWriter.LogWrite("Operacja importu danych dla klienta " + profileId + " zakończona sukcesem. Data: " + DateTime.Now.ToString());
             }
@@ -194,7 +194,7 @@ namespace telviRio.integrator.wapro
 
                 ImpExpLogWriter.LogWrite("Dane klienta z pliku konfiguracyjnego zaczytane.");
 
-                var serviceReq = new service.wapro.WaproK24Service(service.calviTroServerService.invoiceUrl, clientDataDictionary["pat"], profileId);                
+                var serviceReq = new service.wapro.WaproK24Service(calviTroServerService.invoiceUrl, clientDataDictionary["pat"], profileId);                
                 string responseString = serviceReq.getWaproXmlToUpload();
                 if(responseString == null)
                 {

@@ -15,7 +15,7 @@ namespace telviRio.integrator.optima.gui
 
         public override void Start()
         {
-            controller.optima = new Softperience.eOptima.SDK.CdnOptima();
+            controller.optima = new CdnOptima();
             StartCommon(InternalShowWelcomeForm);            
         }
 

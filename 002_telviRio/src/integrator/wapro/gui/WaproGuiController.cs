@@ -73,7 +73,7 @@ namespace telviRio.integrator.wapro.gui
             ShowServerDataForm(serverDataForm, () => {
                 ImpExpLogWriter.LogWrite("Hasło do bazy odczytane, tworzę adapter");
                 controller.adapter = new WaproSqlAdapter(serverName, databaseName, serverLogin, serverPassword);
-                return null;
+                return new List<K24Person>();
             });
         }
 
