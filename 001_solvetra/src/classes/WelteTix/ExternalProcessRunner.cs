@@ -14,7 +14,7 @@ namespace solvetra.classes.WelteTix
 
             ProcessStartInfo processStartInfo = new ProcessStartInfo();
             processStartInfo.Arguments = arguments;
-            processStartInfo.FileName = pathToFile;
+            processStartInfo.FileName = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, pathToFile); // the program's own folder first, as Windows searches it; Mono does not
             processStartInfo.UseShellExecute = false;
             var proc = new Process();
             proc.StartInfo = processStartInfo;
