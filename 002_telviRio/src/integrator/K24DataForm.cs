@@ -9,12 +9,11 @@ using System.Windows.Forms;
 
 namespace telviRio.integrator
 {
-    public class K24DataForm : Form
+    public class K24DataForm : WizardForm
     {
         private TextBox loginTextBox;
         private TextBox passwordTextBox;
         private Label errorLabel;
-        private bool dedicatedBtnClicked;
         private bool loginTried;
 
         public string K24Login => loginTextBox.Text.Trim();
@@ -29,10 +28,6 @@ namespace telviRio.integrator
         {
             this.Text = "Logowanie do K24";
             this.ClientSize = new Size(420, 200);
-            this.FormBorderStyle = FormBorderStyle.FixedDialog;
-            this.MaximizeBox = false;
-            this.MinimizeBox = false;
-            this.StartPosition = FormStartPosition.CenterScreen;
 
             Label infoLabel = new Label()
             {
@@ -64,28 +59,7 @@ namespace telviRio.integrator
             };
             this.Controls.Add(errorLabel);
 
-            Button loginButton = new Button() { Text = "Zaloguj", Width = 100, Location = new Point(200, 160) };
-            loginButton.Click += (sender, e) =>
-            {
-                dedicatedBtnClicked = true;
-                DialogResult = DialogResult.OK;
-                loginTried = true;
-            };
-            this.Controls.Add(loginButton);
-
-            Button cancelButton = new Button() { Text = "Anuluj", Width = 100, Location = new Point(310, 160) };
-            cancelButton.Click += (sender, e) =>
-            {
-                dedicatedBtnClicked = true;
-                DialogResult = DialogResult.Cancel;
-            };
-            this.Controls.Add(cancelButton);
-
-            this.AcceptButton = loginButton;
-            this.CancelButton = cancelButton;
-            // CancelButton gives the button DialogResult.Cancel, which would close the form before
-            // its Click handler marks the close as the button's.
-            cancelButton.DialogResult = DialogResult.None;
+            AddWizardButtons("Zaloguj", 200, 160).Click += (sender, e) => loginTried = true;
 
             this.VisibleChanged += (sender, e) =>
             {
@@ -99,7 +73,6 @@ namespace telviRio.integrator
                     passwordTextBox.Focus();
                 }
             };
-            this.FormClosing += (sender, e) => FormUtils.ConfirmCloseIfByUser(sender, e, dedicatedBtnClicked);
         }
     }
 }

@@ -11,13 +11,12 @@ using System.Windows.Forms;
 
 namespace telviRio.integrator
 {
-    public class ServerDataForm : Form
+    public class ServerDataForm : WizardForm
     {
         private TextBox serverTextBox;
         private TextBox databaseTextBox;
         private TextBox loginTextBox;
         private TextBox passwordTextBox;
-        private bool dedicatedBtnClicked;
 
         public string serverName => serverTextBox.Text.Trim();
         public string databaseName => databaseTextBox.Text.Trim();
@@ -44,10 +43,6 @@ namespace telviRio.integrator
         {
             this.Text = "Połączenie z bazą danych " + erpDisplayName;
             this.ClientSize = new Size(420, 250);
-            this.FormBorderStyle = FormBorderStyle.FixedDialog;
-            this.MaximizeBox = false;
-            this.MinimizeBox = false;
-            this.StartPosition = FormStartPosition.CenterScreen;
 
             Label infoLabel = new Label()
             {
@@ -65,27 +60,7 @@ namespace telviRio.integrator
             passwordTextBox = AddField("Hasło:", 165);
             passwordTextBox.PasswordChar = '*';
 
-            Button connectButton = new Button() { Text = "Połącz", Width = 100, Location = new Point(200, 210) };
-            connectButton.Click += (sender, e) =>
-            {
-                dedicatedBtnClicked = true;
-                DialogResult = DialogResult.OK;
-            };
-            this.Controls.Add(connectButton);
-
-            Button cancelButton = new Button() { Text = "Anuluj", Width = 100, Location = new Point(310, 210) };
-            cancelButton.Click += (sender, e) =>
-            {
-                dedicatedBtnClicked = true;
-                DialogResult = DialogResult.Cancel;
-            };
-            this.Controls.Add(cancelButton);
-
-            this.AcceptButton = connectButton;
-            this.CancelButton = cancelButton;
-            // CancelButton gives the button DialogResult.Cancel, which would close the form before
-            // its Click handler marks the close as the button's.
-            cancelButton.DialogResult = DialogResult.None;
+            AddWizardButtons("Połącz", 200, 210);
 
             // The form is shown again after a failed connection, so each showing starts unconfirmed
             // and with the cursor in the first empty field.
@@ -103,7 +78,6 @@ namespace telviRio.integrator
                     }
                 }
             };
-            this.FormClosing += (sender, e) => FormUtils.ConfirmCloseIfByUser(sender, e, dedicatedBtnClicked);
         }
 
         private TextBox AddField(string labelText, int y)

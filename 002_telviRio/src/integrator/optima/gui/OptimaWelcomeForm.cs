@@ -9,18 +9,12 @@ using System.Windows.Forms;
 
 namespace telviRio.integrator.optima.gui
 {
-    public class OptimaWelcomeForm : Form
+    public class OptimaWelcomeForm : WizardForm
     {
-        private bool dedicatedBtnClicked;
-
         public OptimaWelcomeForm()
         {
             this.Text = "Integracja K24 z Comarch ERP Optima";
             this.ClientSize = new Size(480, 230);
-            this.FormBorderStyle = FormBorderStyle.FixedDialog;
-            this.MaximizeBox = false;
-            this.MinimizeBox = false;
-            this.StartPosition = FormStartPosition.CenterScreen;
 
             this.Controls.Add(new Label()
             {
@@ -35,28 +29,7 @@ namespace telviRio.integrator.optima.gui
                 Location = new Point(10, 10)
             });
 
-            Button nextButton = new Button() { Text = "Dalej", Width = 100, Location = new Point(260, 185) };
-            nextButton.Click += (sender, e) =>
-            {
-                dedicatedBtnClicked = true;
-                DialogResult = DialogResult.OK;
-            };
-            this.Controls.Add(nextButton);
-
-            Button cancelButton = new Button() { Text = "Anuluj", Width = 100, Location = new Point(370, 185) };
-            cancelButton.Click += (sender, e) =>
-            {
-                dedicatedBtnClicked = true;
-                DialogResult = DialogResult.Cancel;
-            };
-            this.Controls.Add(cancelButton);
-
-            this.AcceptButton = nextButton;
-            this.CancelButton = cancelButton;
-            // CancelButton gives the button DialogResult.Cancel, which would close the form before
-            // its Click handler marks the close as the button's.
-            cancelButton.DialogResult = DialogResult.None;
-            this.FormClosing += (sender, e) => FormUtils.ConfirmCloseIfByUser(sender, e, dedicatedBtnClicked);
+            AddWizardButtons("Dalej", 260, 185);
         }
     }
 }
