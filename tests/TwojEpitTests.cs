@@ -96,7 +96,8 @@ public class TwojEpitTests
 
     [Theory]
     [InlineData("epit_mock", "1", "{\"type\":\"err\",\"value\":\"Nie podano numeru NIP/PESEL\",\"status\":401}|||||")]
-    [InlineData("start_socket_server_mock", "4", "{\"type\":\"warning\",\"value\":\"WARNING\",\"status\":200}|||||\r\n{\"type\":\"err\",\"value\":\"Nie udało się wczytać danych NIP/PESEL\",\"status\":400}|||||")]
+    [InlineData("start_socket_server_mock", "4", "{\"type\":\"warning\",\"value\":\"WARNING\",\"status\":200}|||||\r\n"
+        + "{\"type\":\"msg\",\"value\":\"Wczytywanie danych z portalu podatki.gov.pl 100%\",\"status\":0}|||||\r\n{\"type\":\"err\",\"value\":\"Nie udało się wczytać danych NIP/PESEL\",\"status\":400}|||||")]
     [InlineData("epit_mock", "<Deklaracja>x</Deklaracja>", "<Deklaracja>x</Deklaracja>|||||")]
     public void Mock_AnswersFromTheMockFile(string command, string mock, string expected)
     {
@@ -105,7 +106,10 @@ public class TwojEpitTests
         Directory.CreateDirectory(Path.Combine(dir, "c:", "temp"));
         File.WriteAllText(Path.Combine(dir, "c:", "temp", "mock.txt"), mock);
         symlink("c:/temp/mock.txt", dir + "/c:\\temp\\mock.txt");
-        var p = Run(dir, command, "wynik.txt", FreePort().ToString());
+        int port = FreePort();
+        var p = Run(dir, command, "wynik.txt", port.ToString());
+        if (command.StartsWith("start_socket_server")) // its client is answered on the socket, after sending its input
+            Assert.Equal(expected.Replace("\r\n", ""), Exchange(port, "<data><podatnikInput><NIPPESEL>6751234567</NIPPESEL></podatnikInput><malzonekInput/></data>", "\"status\":400}"));
         bool ended = p.WaitForExit(20000);
         if (!ended) p.Kill();
         Assert.True(ended);

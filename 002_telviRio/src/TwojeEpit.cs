@@ -232,6 +232,8 @@ namespace telviRio
 
                     }
                 }
+                if (type == "start_socket_server_mock")
+                    readMock();
             }
             else
             {

@@ -29,7 +29,7 @@ namespace telviRio
         void IProject.Start()
         {
             isEnd = true;
-            if (type.EndsWith("_mock"))
+            if (type == "epit_mock")
                 readMock();
             if (type.StartsWith("start_socket_server"))
                 StartServer(port);
