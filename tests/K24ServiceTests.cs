@@ -32,10 +32,10 @@ public class K24ServiceTests : IDisposable
 
     static CalviTroServerService Service() => new CalviTroServerService("http://localhost:9100", "http://localhost:8080", "http://localhost:9700");
 
-    // the K2 sequence as RunInvitationSequence runs it after the K24 login
+    // the K3 sequence as RunInvitationSequence runs it after the database connection and the K24 login
     WaproIntegratorController Integrate()
     {
-        var controller = new WaproIntegratorController { calviTroServerService = Service() };
+        var controller = new WaproIntegratorController { calviTroServerService = Service(), adapter = new WaproSqlAdapter("127.0.0.1", "WAPRO_BIURO", "sa", "haslo") };
         Assert.True(controller.calviTroServerService.Authorize("biuro@example.pl", "haslo123"));
         controller.k24Clients = controller.calviTroServerService.GetK24Clients();
         controller.matchERPK24Companies(new List<K24Person> { new K24Person { NIP = "5250001233", name = "Piekarnia", erpId = "7" }, new K24Person { NIP = "1111111111", name = "Obca", erpId = "8" } });
@@ -52,7 +52,9 @@ public class K24ServiceTests : IDisposable
         var matched = Assert.Single(controller.matchedList);
         Assert.Equal("p-1001", matched.profileId);
         Assert.False(string.IsNullOrEmpty(matched.eat));
-        Assert.Contains(matched.eat, File.ReadAllText(Path.Combine(home, "Documents", "k24wapro", "config.xml")));
+        string config = File.ReadAllText(Path.Combine(home, "Documents", "k24wapro", "config.xml"));
+        Assert.Contains(matched.eat, config);
+        Assert.Contains("<waprodb>Server=127.0.0.1; Database=WAPRO_BIURO; User Id=sa</waprodb>", config);
     }
 
     [Fact]

@@ -159,9 +159,9 @@ namespace telviRio
             urlNode.InnerText = calviTroServerService.invoiceUrl; // Ustawianie wartości URL
             calvitroApiNode.AppendChild(urlNode);
 
-            // Tworzenie elementu <{erpName}db>
+            // Tworzenie elementu <{erpName}db> z połączeniem do bazy, z którą połączył się kreator (Optima z pliku CSV nie łączy się z żadną)
             XmlElement optimaDbNode = doc.CreateElement(erpName + "db");
-            optimaDbNode.InnerText = "Server=X; Integrated Security=True; Database=CDN_KNF_Konfiguracja"; // Przykład połączenia
+            optimaDbNode.InnerText = getConnectionString() ?? "Server=X; Integrated Security=True; Database=CDN_KNF_Konfiguracja";
             authNode.AppendChild(optimaDbNode);
 
             // Tworzenie elementu <clients>

@@ -19,7 +19,7 @@ namespace telviRio
 
         internal override string getConnectionString()
         {
-            return optima.getConnectionString(configDatabase);
+            return configDatabase == null ? null : optima.getConnectionString(configDatabase);
         }
 
         public virtual List<K24Person> getOptimaCompanies()

@@ -171,7 +171,7 @@ namespace telviRio.integrator.wapro
             {
                 Directory.CreateDirectory(path);
             }
-            string filePath = Path.Combine(path, DateTime.Now.ToString("yyyyMMddhhmmss") + "-"+ expImpNamePart +"-" + profileId + "."+ extension);
+            string filePath = Path.Combine(path, DateTime.Now.ToString("yyyyMMddHHmmss") + "-"+ expImpNamePart +"-" + profileId + "."+ extension);
             try
             {
                 File.WriteAllText(filePath, serializedString);
