@@ -233,8 +233,9 @@ namespace telviRio
                             personCompanyRecord.PESEL = rec["Knt_Pesel"].ToString();
 
                             personCompanyRecord.Telefon = rec["Knt_Telefon1"].ToString();
-                            personCompanyRecord.Telefon = rec["Knt_Telefon2"].ToString();
-                            personCompanyRecord.IBAN = rec["Knt_Fax"].ToString();
+                            if (personCompanyRecord.Telefon == "")
+                                personCompanyRecord.Telefon = rec["Knt_Telefon2"].ToString();
+                            personCompanyRecord.Faks = rec["Knt_Fax"].ToString();
 
                             personCompanyRecord.Mail = rec["Knt_Email"].ToString();
                             // The Knt_Os* columns fill the Zameldowanie fields, the same fields
