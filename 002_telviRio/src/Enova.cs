@@ -23,11 +23,13 @@ namespace telviRio
         {
             RegistryKey hostKey = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, "");
             RegistryKey SQLpathKey = hostKey.OpenSubKey("SOFTWARE\\Microsoft\\Microsoft SQL Server\\ENOVA\\SETUP");
+            hostKey.Close();
             DbConfig dbConf = new DbConfig();
             if (SQLpathKey != null)
             {
                 dbConf.ServerName = @".\enova";
                 dbConf.DatabasePath = SQLpathKey.GetValue("SQLPath").ToString() + "\\DATA";
+                SQLpathKey.Close();
                 dbConf.Authorization = "NT=1";
                 dbConf.Login = "sa";
                 dbConf.Password = "";
@@ -404,7 +406,7 @@ namespace telviRio
         		        if (pcRec.KrajKor == "" && pcRec.MiejscowoscKor != "")
 						    pcRec.KrajKor = "PL";
 
-                        sqlCommand = "SELECT top 1 Imie, Nazwisko, t0.KontaktTelefonKomorkowy, t0.KontaktEMAIL, t7.Nazwa AS NazwaBanku, RachunekNumerKraj, RachunekNumerCS, RachunekNumerKierunek, RachunekNumerNumer, t2.Kontakt AS kt_email, t3.Kontakt AS kt_faks, t4.Kontakt AS kt_tel FROM KontaktyOsoby t0 FULL JOIN RachBankPodmiot t1 ON (t0.Kontrahent = t1.Podmiot) AND (t1.PodmiotType = 'Kontrahenci') INNER JOIN Banki t7 ON (t7.ID = t1.RachunekBank) FULL JOIN DaneKnt t2 ON (t0.Kontrahent = t2.Host) AND (t2.HostType = 'Kontrahenci') AND (t2.Rodzaj = 1) FULL JOIN DaneKnt t3 ON (t0.Kontrahent = t3.Host) AND (t3.HostType = 'Kontrahenci') AND (t3.Rodzaj = 2) FULL JOIN DaneKnt t4 ON (t0.Kontrahent = t4.Host) AND (t4.HostType = 'Kontrahenci') AND ((t4.Rodzaj = 5) OR (t4.Rodzaj = 6)) WHERE(t0.Kontrahent = @id) AND(t0.KontrahentType = 'Kontrahenci') Order By t0.ID, t1.Priorytet, t1.ID";
+                        sqlCommand = "SELECT top 1 Imie, Nazwisko, t0.KontaktTelefonKomorkowy, t0.KontaktEMAIL, t7.Nazwa AS NazwaBanku, RachunekNumerKraj, RachunekNumerCS, RachunekNumerKierunek, RachunekNumerNumer, t2.Kontakt AS kt_email, t3.Kontakt AS kt_faks, t4.Kontakt AS kt_tel FROM KontaktyOsoby t0 FULL JOIN RachBankPodmiot t1 ON (t0.Kontrahent = t1.Podmiot) AND (t1.PodmiotType = 'Kontrahenci') LEFT JOIN Banki t7 ON (t7.ID = t1.RachunekBank) FULL JOIN DaneKnt t2 ON (t0.Kontrahent = t2.Host) AND (t2.HostType = 'Kontrahenci') AND (t2.Rodzaj = 1) FULL JOIN DaneKnt t3 ON (t0.Kontrahent = t3.Host) AND (t3.HostType = 'Kontrahenci') AND (t3.Rodzaj = 2) FULL JOIN DaneKnt t4 ON (t0.Kontrahent = t4.Host) AND (t4.HostType = 'Kontrahenci') AND ((t4.Rodzaj = 5) OR (t4.Rodzaj = 6)) WHERE(t0.Kontrahent = @id) AND(t0.KontrahentType = 'Kontrahenci') Order By t0.ID, t1.Priorytet, t1.ID";
 
                         SqlDataAdapter myCommandPer = new SqlDataAdapter(sqlCommand, myConnection);
                         myCommandPer.SelectCommand.Parameters.AddWithValue("@id", pcRec.ID_Knt_KntId);
@@ -490,8 +492,15 @@ namespace telviRio
             profilesDataList  = new List<ProfileRecord>();
 			foreach (KeyValuePair<string, DbConfig> DatabasePair in enovaDatabaseDict)
 			{				
-				ProfileRecord  Profile = ReadDatabaseData(DatabasePair.Value);
-		        profilesDataList.Add(Profile);						
+				try
+				{
+					ProfileRecord  Profile = ReadDatabaseData(DatabasePair.Value);
+			        profilesDataList.Add(Profile);
+				}
+				catch (Exception e)
+				{
+					Log.LogMsg("Błąd podczas odczytu bazy " + DatabasePair.Key + " Enova.cs: " + e.Message);
+				}
 			}
 			
 			// Operators : 
@@ -527,7 +536,7 @@ namespace telviRio
             XmlSerializerNamespaces ns = new XmlSerializerNamespaces();
             
             xmlizer.Serialize(importDataString, importData, ns);
-			StreamWriter sw = new StreamWriter(filePath);
+			StreamWriter sw = new StreamWriter(filePath, false, System.Text.Encoding.Unicode);
 			sw.WriteLine(importDataString.ToString());
 			sw.Flush();
             sw.Close();
@@ -613,10 +622,10 @@ namespace telviRio
             try {
                 ret = "<enovaConnectionString>\n";
                 ret += "\t<IsInstalled>" + isInstalled.ToString() + "</IsInstalled>\n";
-                ret += "\t<ServerName>" + ConfigDatabase.ServerName + "</ServerName>\n";
-                ret += "\t<DatabaseName>" + ConfigDatabase.DatabaseName + "</DatabaseName>\n";
+                ret += "\t<ServerName>" + System.Security.SecurityElement.Escape(ConfigDatabase.ServerName) + "</ServerName>\n";
+                ret += "\t<DatabaseName>" + System.Security.SecurityElement.Escape(ConfigDatabase.DatabaseName) + "</DatabaseName>\n";
                 ret += "\t<Authorization>" + ConfigDatabase.Authorization + "</Authorization>\n";
-                ret += "\t<RawConfig>" + this.ConnectionString + "</RawConfig>\n";
+                ret += "\t<RawConfig>" + System.Security.SecurityElement.Escape(this.ConnectionString) + "</RawConfig>\n";
                 ret += "</enovaConnectionString>";
             }
             catch {
