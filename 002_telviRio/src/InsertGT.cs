@@ -146,13 +146,13 @@ namespace telviRio
                 "r.*, z.*, s.*, u.*, um.up_TytulUbezp " +
                 "FROM pr_Pracownik p " +
                 "LEFT JOIN plb_Umowa um ON um.up_IdPracownika = pr_Id " +
-                "LEFT JOIN adr__Ewid zam ON pr_Id=zam.adr_IdObiektu " +
+                "LEFT JOIN adr__Ewid zam ON pr_Id=zam.adr_IdObiektu AND (zam.adr_TypAdresu=3) " +
                 "LEFT JOIN sl_Gmina g_zam ON g_zam.gm_id = zam.adr_IDGMINY " +
-                "LEFT JOIN adr__Ewid zameld  ON pr_Id=zameld.adr_IdObiektu " +
+                "LEFT JOIN adr__Ewid zameld  ON pr_Id=zameld.adr_IdObiektu AND (zameld.adr_TypAdresu = 9) " +
                 "LEFT JOIN sl_Gmina g_zameld ON g_zameld.gm_id = zameld.adr_IDGMINY " +
-                "LEFT JOIN adr__Ewid kor  ON pr_Id=kor.adr_IdObiektu " +
+                "LEFT JOIN adr__Ewid kor  ON pr_Id=kor.adr_IdObiektu AND (kor.adr_TypAdresu = 4) " +
                 "LEFT JOIN sl_Gmina g_kor ON g_kor.gm_id = kor.adr_IDGMINY " +
-                "LEFT JOIN rb__RachBankowy r ON r.rb_IdObiektu = pr_Id " +
+                "LEFT JOIN rb__RachBankowy r ON r.rb_IdObiektu = pr_Id AND (r.rb_Podstawowy = 'true') AND (r.rb_TypObiektu=2) " +
                 "LEFT JOIN sl_Panstwo panstwo_zam ON panstwo_zam.pa_Id = zam.adr_IdPanstwo " +
                 "LEFT JOIN sl_Panstwo panstwo_zameld ON panstwo_zameld.pa_Id = zameld.adr_IdPanstwo " +
                 "LEFT JOIN sl_Panstwo panstwo_kor ON panstwo_kor.pa_Id = kor.adr_IdPanstwo " +
@@ -161,13 +161,8 @@ namespace telviRio
                 "LEFT JOIN sl_Wojewodztwo wojewodztwo_kor ON wojewodztwo_kor.woj_Id = kor.adr_IdWojewodztwo " +
                 "LEFT JOIN sl_Zawod z ON up_IdZawodu = z.zw_Id " +
                 "LEFT JOIN sl_StanCywilny s ON p.pr_IdStanuCywilnego = s.sc_Id " +
-                "LEFT JOIN is__Instytucja us ON p.pr_IdUrzeduSkarbowego = us.is_Id " +
-                "LEFT JOIN sl_UrzadSkarbowy u ON u.sus_Id = us.is_KODUS " +
-                "WHERE ((zam.adr_Id is NULL) OR (zam.adr_TypAdresu=3)) AND " +
-                "((zameld.adr_Id is NULL) OR (zameld.adr_TypAdresu = 9)) AND " +
-                "((kor.adr_Id is NULL) OR (kor.adr_TypAdresu = 4)) AND " +
-                "((r.rb_id is NULL) OR ((r.rb_Podstawowy = 'true') AND (r.rb_TypObiektu=2))) AND " +
-                "((us.is_Id is NULL) OR (us.is_Rodzaj = 1))";
+                "LEFT JOIN is__Instytucja us ON p.pr_IdUrzeduSkarbowego = us.is_Id AND (us.is_Rodzaj = 1) " +
+                "LEFT JOIN sl_UrzadSkarbowy u ON u.sus_Id = us.is_KODUS";
 
                 SqlDataAdapter da = new SqlDataAdapter(sql, sqlcon);
                 DataSet ds = new DataSet();
@@ -198,8 +193,11 @@ namespace telviRio
                             personCompany.imieOjca = dr["pr_ImieOjca"].ToString();
                             personCompany.nazwiskoRodoweMatki = dr["pr_NazwiskoRodoweMatki"].ToString();
                             personCompany.nazwiskoRodowe = dr["pr_NazwiskoRodowe"].ToString();
-                            DateTime dataTmp = DateTime.Parse(dr["pr_DataUrodzenia"].ToString());
-                            personCompany.dataUrodzenia = dataTmp.ToString("yyyy-MM-dd"); 
+                            if (dr["pr_DataUrodzenia"].ToString() != "")
+                            {
+                                DateTime dataTmp = DateTime.Parse(dr["pr_DataUrodzenia"].ToString());
+                                personCompany.dataUrodzenia = dataTmp.ToString("yyyy-MM-dd"); 
+                            }
 
                             personCompany.miejsceUrodzenia = dr["pr_MiejsceUrodzenia"].ToString();
                             personCompany.obywatelstwo = dr["pr_Obywatelstwo"].ToString();
@@ -300,9 +298,9 @@ namespace telviRio
             "zameld.adr_Poczta AS zameld_adr_Poczta, " +
             "g_zameld.gm_Nazwa AS zameld_adr_Gmina, " +
             "g_zameld.gm_Powiat AS zameld_adr_Powiat " +
-            "FROM pd__Podmiot p LEFT JOIN adr__Ewid adr ON p.pd_Id=adr.adr_IdObiektu " +
+            "FROM pd__Podmiot p LEFT JOIN adr__Ewid adr ON p.pd_Id=adr.adr_IdObiektu AND (adr.adr_TypAdresu=8) " +
             "LEFT JOIN sl_Gmina g_adr ON g_adr.gm_id = adr.adr_IDGMINY " +
-            "LEFT JOIN adr__Ewid zameld ON p.pd_Id=zameld.adr_IdObiektu " +
+            "LEFT JOIN adr__Ewid zameld ON p.pd_Id=zameld.adr_IdObiektu AND (zameld.adr_TypAdresu=6) " +
             "LEFT JOIN sl_Gmina g_zameld ON g_zameld.gm_id = zameld.adr_IDGMINY " +
             "LEFT JOIN sl_UrzadSkarbowy u ON p.pd_UrzSkarbowy = u.sus_Id " +
             "LEFT JOIN pd_Wspolnik w ON w.pw_Id = p.pd_IdWlasciciela " +
@@ -310,8 +308,6 @@ namespace telviRio
             "LEFT JOIN sl_Wojewodztwo wojewodztwo_adr ON wojewodztwo_adr.woj_Id = adr.adr_IdWojewodztwo " +
             "LEFT JOIN sl_Panstwo panstwo_zameld ON panstwo_zameld.pa_Id = zameld.adr_IdPanstwo " +
             "LEFT JOIN sl_Wojewodztwo wojewodztwo_zameld ON wojewodztwo_zameld.woj_Id = zameld.adr_IdWojewodztwo WHERE " +
-            "((zameld.adr_Id is NULL) OR (zameld.adr_TypAdresu=6)) AND " +
-            "((adr.adr_Id is NULL) OR (adr.adr_TypAdresu=8)) AND " +
             "((w.pw_Id is NULL) OR (p.pd_OsobaFizyczna = 'true'))";
             SqlDataAdapter da2 = new SqlDataAdapter(sql, sqlcon);
             DataSet ds2 = new DataSet();
@@ -424,16 +420,14 @@ namespace telviRio
             sql = "SELECT DISTINCT w.*, adr.*, u.*, p.*, woj.*, r.*, " +
             "g.gm_Nazwa AS adr_adr_Gmina, " +
             "g.gm_Powiat AS adr_adr_Powiat " +
-            "FROM pd_Wspolnik w LEFT JOIN adr__Ewid adr ON w.pw_Id=adr.adr_IdObiektu" +
+            "FROM pd_Wspolnik w LEFT JOIN adr__Ewid adr ON w.pw_Id=adr.adr_IdObiektu AND (adr.adr_TypAdresu=6)" +
             " LEFT JOIN sl_Gmina g ON g.gm_id = adr.adr_IDGMINY" +
             " LEFT JOIN sl_Panstwo p ON p.pa_Id = adr.adr_IdPanstwo" +
             " LEFT JOIN sl_Wojewodztwo woj ON woj.woj_Id = adr.adr_IdWojewodztwo" +
             " LEFT JOIN sl_UrzadSkarbowy u ON w.pw_IdUS = u.sus_Id" +
-            " LEFT JOIN rb__RachBankowy r ON r.rb_IdObiektu = w.pw_Id" +
-            " WHERE ((r.rb_Id is NULL) OR" +
-            " ((r.rb_TypObiektu=4) AND" +
-            " (r.rb_Podstawowy = 'true'))) AND" +
-            " ((adr.adr_Id is NULL) OR (adr.adr_TypAdresu=6))";
+            " LEFT JOIN rb__RachBankowy r ON r.rb_IdObiektu = w.pw_Id AND" +
+            " (r.rb_TypObiektu=4) AND" +
+            " (r.rb_Podstawowy = 'true')";
 
             SqlDataAdapter da3 = new SqlDataAdapter(sql, sqlcon);
             DataSet ds3 = new DataSet();
@@ -462,8 +456,11 @@ namespace telviRio
                         personCompany.Mail = dr3["pw_Email"].ToString();
                         personCompany.nazwisko = dr3["pw_Nazwisko"].ToString();
 
-                        DateTime dataTmp = DateTime.Parse(dr3["pw_DataUrodzenia"].ToString());
-                        personCompany.dataUrodzenia = dataTmp.ToString("yyyy-MM-dd");
+                        if (dr3["pw_DataUrodzenia"].ToString() != "")
+                        {
+                            DateTime dataTmp = DateTime.Parse(dr3["pw_DataUrodzenia"].ToString());
+                            personCompany.dataUrodzenia = dataTmp.ToString("yyyy-MM-dd");
+                        }
 
                         personCompany.miejsceUrodzenia = dr3["pw_MiejsceUrodzenia"].ToString();
                         personCompany.obywatelstwo = dr3["pw_Obywatelstwo"].ToString();
@@ -551,18 +548,16 @@ namespace telviRio
             "kor.adr_Poczta AS kor_adr_Poczta, " +
             "g_kor.gm_Nazwa AS kor_adr_Gmina, " +
             "g_kor.gm_Powiat AS kor_adr_Powiat " +
-            "FROM kh__Kontrahent k LEFT JOIN adr__Ewid adr ON k.kh_Id=adr.adr_IdObiektu " +
+            "FROM kh__Kontrahent k LEFT JOIN adr__Ewid adr ON k.kh_Id=adr.adr_IdObiektu AND (adr.adr_TypAdresu=1) " +
             "LEFT JOIN sl_Gmina g_adr ON g_adr.gm_id = adr.adr_IDGMINY " +
             "LEFT JOIN sl_Panstwo panstwo_adr ON panstwo_adr.pa_Id = adr.adr_IdPanstwo " +
             "LEFT JOIN sl_Wojewodztwo wojewodztwo_adr ON wojewodztwo_adr.woj_Id = adr.adr_IdWojewodztwo " +
-            "LEFT JOIN adr__Ewid kor ON k.kh_Id=kor.adr_IdObiektu " +
+            "LEFT JOIN adr__Ewid kor ON k.kh_Id=kor.adr_IdObiektu AND (kor.adr_TypAdresu=11) " +
             "LEFT JOIN sl_Gmina g_kor ON g_kor.gm_id = kor.adr_IDGMINY " +
             "LEFT JOIN sl_Panstwo panstwo_kor ON panstwo_kor.pa_Id = kor.adr_IdPanstwo " +
             "LEFT JOIN sl_Wojewodztwo wojewodztwo_kor ON wojewodztwo_kor.woj_Id = kor.adr_IdWojewodztwo " +
-            "LEFT JOIN rb__RachBankowy r ON r.rb_IdObiektu = k.kh_Id WHERE " +
-            "((r.rb_Id is NULL) OR ((r.rb_TypObiektu=1) AND (r.rb_Podstawowy = 'true'))) " +
-            "AND ((adr.adr_Id is NULL) OR (adr.adr_TypAdresu=1)) " +
-            "AND ((kor.adr_Id is NULL) OR (kor.adr_TypAdresu=11))";
+            "LEFT JOIN rb__RachBankowy r ON r.rb_IdObiektu = k.kh_Id " +
+            "AND (r.rb_TypObiektu=1) AND (r.rb_Podstawowy = 'true')";
 
 
             SqlDataAdapter da4 = new SqlDataAdapter(sql, sqlcon);
@@ -739,8 +734,15 @@ namespace telviRio
             profilesDataList = new List<ProfileRecord>();
             foreach (KeyValuePair<string, DbConfig> entry in insertDatabaseDict)
             {
-                ProfileRecord profil = ReadDatabaseData(entry.Value);
-                profilesDataList.Add(profil);
+                try
+                {
+                    ProfileRecord profil = ReadDatabaseData(entry.Value);
+                    profilesDataList.Add(profil);
+                }
+                catch (Exception e)
+                {
+                    Log.LogMsg("Błąd odczytu bazy " + entry.Key + ": " + e.Message);
+                }
             }
 
             List<OperatorRecord> operList = null;
@@ -748,7 +750,10 @@ namespace telviRio
             {
                 operList = GetOperators(ConfigDatabase);
             }
-            catch { }
+            catch (Exception e)
+            {
+                Log.LogMsg("Błąd podczas ładowania listy operatorów: " + e.Message);
+            }
 
             ImportData importData;
             if (operList != null)
@@ -768,7 +773,7 @@ namespace telviRio
             var ns = new XmlSerializerNamespaces();
             serializer.Serialize(stringwriter, importData, ns);
 
-            StreamWriter file = new StreamWriter(filePath);
+            StreamWriter file = new StreamWriter(filePath, false, Encoding.Unicode);
             file.WriteLine(stringwriter.ToString());
 
             file.Flush();
@@ -862,13 +867,13 @@ namespace telviRio
             {
                 outputXml = "<InsertGTConnectionString>\n";
                 outputXml = outputXml + "\t<IsInstalled>" + isInstalled.ToString() + "</IsInstalled>\n";
-                outputXml = outputXml + "\t<ServerName>" + ConfigDatabase.ServerName + "</ServerName>\n";
-                outputXml = outputXml + "\t<DatabaseName>" + ConfigDatabase.DatabaseName + "</DatabaseName>\n";
+                outputXml = outputXml + "\t<ServerName>" + System.Security.SecurityElement.Escape(ConfigDatabase.ServerName) + "</ServerName>\n";
+                outputXml = outputXml + "\t<DatabaseName>" + System.Security.SecurityElement.Escape(ConfigDatabase.DatabaseName) + "</DatabaseName>\n";
                 outputXml = outputXml + "\t<Authorization>" + ConfigDatabase.Authorization + "</Authorization>\n";
-                outputXml = outputXml + "\t<RawConfig>" + ConnectionString + "</RawConfig>\n";
+                outputXml = outputXml + "\t<RawConfig>" + System.Security.SecurityElement.Escape(ConnectionString) + "</RawConfig>\n";
                 if (message != "")
                 {
-                    outputXml = outputXml + "\t<ErrorMessage>" + message + "</ErrorMessage>\n";
+                    outputXml = outputXml + "\t<ErrorMessage>" + System.Security.SecurityElement.Escape(message) + "</ErrorMessage>\n";
                 }
                 outputXml += "</InsertGTConnectionString>";
             }
