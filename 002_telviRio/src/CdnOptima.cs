@@ -46,8 +46,8 @@ namespace telviRio
         /// </summary>
         public List<ProfileRecord> profilesDataList;
         /// <summary>
-        /// Last connection error recorded by the connection test. Nothing resets it to "", so it is
-        /// still set for later tests on the same instance.
+        /// Last connection error recorded by the connection test. Each test resets it to "" first, so
+        /// it holds only the error of the latest test.
         /// </summary>
         private string ErrorMessage = "";
         /// <summary>
@@ -435,8 +435,8 @@ namespace telviRio
         }
 
         /// <summary>
-        /// Reads operator accounts from CDN.Operatorzy. Any error ends the read silently and
-        /// returns the records collected so far, possibly none.
+        /// Reads operator accounts from CDN.Operatorzy. Any error is logged and ends the read,
+        /// returning the records collected so far, possibly none.
         /// </summary>
         private List<OperatorRecord> GetOperators(DbConfig configDatabase)
         {
@@ -459,8 +459,9 @@ namespace telviRio
                     operatorRecordList.Add(operatorRecord);
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                telviRio.integrator.IntegratorLogWriter.LogWrite("Błąd podczas odczytu listy operatorów Optima: " + e.Message);
             }
             Connection.Close();
             return operatorRecordList;
@@ -520,9 +521,9 @@ namespace telviRio
             serializer.Serialize(writer, wholeDataToExport, ns);
 
             //Zapis do pliku
-            var streamWriter = new StreamWriter(filePath);
-            // StreamWriter(path) replaces any existing file and writes UTF-8; WriteLine adds a
-            // trailing line break.
+            // The StringWriter makes the serializer declare UTF-16, so the file is written in
+            // UTF-16 too; any existing file is replaced and WriteLine adds a trailing line break.
+            var streamWriter = new StreamWriter(filePath, false, System.Text.Encoding.Unicode);
             streamWriter.WriteLine(writer.ToString());
             streamWriter.Flush();
             streamWriter.Close();
@@ -685,6 +686,7 @@ namespace telviRio
             }
 
             var isInstalled = false;
+            ErrorMessage = "";
 
             
             // An empty ServerName, as ReadRegistry returns without a registry key, skips the
@@ -712,15 +714,15 @@ namespace telviRio
             {
                 streamContent = "<OptimaConnectionString>\n";
                 streamContent = streamContent + "\t<IsInstalled>" + isInstalled.ToString() + "</IsInstalled>\n";
-                streamContent = streamContent + "\t<ServerName>" + ConfigDatabase.ServerName + "</ServerName>\n";
-                streamContent = streamContent + "\t<DatabaseName>" + ConfigDatabase.DatabaseName + "</DatabaseName>\n";
+                streamContent = streamContent + "\t<ServerName>" + System.Security.SecurityElement.Escape(ConfigDatabase.ServerName) + "</ServerName>\n";
+                streamContent = streamContent + "\t<DatabaseName>" + System.Security.SecurityElement.Escape(ConfigDatabase.DatabaseName) + "</DatabaseName>\n";
                 streamContent = streamContent + "\t<Authorization>" + ConfigDatabase.Authorization + "</Authorization>\n";
                 // For the overloads that take a server name, this holds whatever an earlier
                 // ReadRegistry call on this instance stored, or nothing.
-                streamContent = streamContent + "\t<RawConfig>" + ConnectionString + "</RawConfig>\n";
+                streamContent = streamContent + "\t<RawConfig>" + System.Security.SecurityElement.Escape(ConnectionString) + "</RawConfig>\n";
                 if (ErrorMessage != "")
                 {
-                    streamContent = streamContent + "\t<ErrorMessage>" + ErrorMessage + "</ErrorMessage>\n";
+                    streamContent = streamContent + "\t<ErrorMessage>" + System.Security.SecurityElement.Escape(ErrorMessage) + "</ErrorMessage>\n";
                 }
                 streamContent += "</OptimaConnectionString>";
             }
