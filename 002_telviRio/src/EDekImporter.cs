@@ -294,9 +294,9 @@ namespace telviRio
 
 		public void TestFilePathAndWriteConfigFile( String savePath, string dbPath )
 		{
-			if ( File.Exists( dbPath ) )
+			if ( File.Exists( savePath ) )
 			{
-				File.Delete( dbPath );
+				File.Delete( savePath );
 			}
 			var xmlString = "";
 			try
@@ -308,14 +308,14 @@ namespace telviRio
 				myConnection.Close();
 				xmlString = "<eDekConfig>\n";
 				xmlString += "\t<IsInstalled>" + true + "</IsInstalled>\n";
-				xmlString += "\t<eDekDatabasDirectoryPath>" + dbPath + "</eDekDatabasDirectoryPath>\n";
+				xmlString += "\t<eDekDatabasDirectoryPath>" + System.Security.SecurityElement.Escape( dbPath ) + "</eDekDatabasDirectoryPath>\n";
 				xmlString += "</eDekConfig>";
 			}
 			catch ( Exception e )
 			{
 				xmlString = "<eDekConfig>\n";
 				xmlString += "\t<IsInstalled>" + false + "</IsInstalled>\n";
-				xmlString += "\t<ErrorMessage>" + e.Message + "</ErrorMessage>\n";
+				xmlString += "\t<ErrorMessage>" + System.Security.SecurityElement.Escape( e.Message ) + "</ErrorMessage>\n";
 				xmlString += "</eDekConfig>";
 			}
 
