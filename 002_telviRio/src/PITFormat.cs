@@ -75,11 +75,12 @@ namespace telviRio
             profile.title = dbConf.DatabaseName;
 
 
-            // Joins each taxpayer to its address through ID_ADRES, to the country table by country
-            // name to get SKROT, and to the tax office table by office name to get EDEKL_NUMER.
+            // Left-joins each taxpayer to its address through ID_ADRES, to the country table by
+            // country name to get SKROT, and to the tax office table by office name to get
+            // EDEKL_NUMER, so a taxpayer without a matching row still comes back.
             // P.ID is aliased as P_ID because A.* also brings in an ID column, and the record id
             // must be the taxpayer's.
-            String query = "SELECT P.*, A.*, P.ID AS P_ID, SKROT, EDEKL_NUMER FROM PODATNIK P, ADRES A, SLOW_KRAJE K, SLOW_US U WHERE (A.ID = P.ID_ADRES OR A.ID IS NULL) AND (K.NAZWA = A.KRAJ OR K.ID IS NULL) AND (U.NAZWA = P.URZAD_SK OR U.ID IS NULL);";
+            String query = "SELECT P.*, A.*, P.ID AS P_ID, SKROT, EDEKL_NUMER FROM ((PODATNIK P LEFT JOIN ADRES A ON A.ID = P.ID_ADRES) LEFT JOIN SLOW_KRAJE K ON K.NAZWA = A.KRAJ) LEFT JOIN SLOW_US U ON U.NAZWA = P.URZAD_SK;";
 
             OleDbCommand cmd = new OleDbCommand(query, dbConnection);
 
@@ -89,7 +90,8 @@ namespace telviRio
             DataSet ds = new DataSet();
 
             // The whole result is loaded into the DataSet before any row is mapped.
-            da.Fill(ds, "tabela");
+            try { da.Fill(ds, "tabela"); }
+            catch { dbConnection.Close(); throw; }
             foreach (DataRow row in ds.Tables["tabela"].Rows)
             {
                 // Each row is mapped inside its own try, so a failing row is logged with a dump of
@@ -143,9 +145,9 @@ namespace telviRio
                 record.REGON        = row["REGON"].ToString();
 
                 record.nazwisko     = row["NAZWISKO"].ToString();
-                // Takes the first ten characters of DATA_UR's text form. A shorter value, such as
-                // an empty column, throws, and the catch below skips the row.
-                record.dataUrodzenia    = row["DATA_UR"].ToString().Substring(0, 10);
+                // Takes at most the first ten characters of DATA_UR's text form, so an empty
+                // column gives an empty birth date.
+                record.dataUrodzenia    = row["DATA_UR"].ToString().Substring(0, Math.Min(10, row["DATA_UR"].ToString().Length));
                 record.KodUrzedu = row["EDEKL_NUMER"].ToString();
                 record.Ulica        = row["ULICA"].ToString();
                 record.NrDomu       = row["NRDOMU"].ToString();
@@ -215,7 +217,7 @@ namespace telviRio
 
             // malzenek
 
-            query = "SELECT D.DANE, A.*, SKROT, EDEKL_NUMER FROM PODATNIK P, ADRES A, DEKLARACJA D, SLOW_KRAJE K, SLOW_US U WHERE ((P.ID = D.ID_PODATNIK) OR (P.ID = D.ID_MALZONEK)) AND (A.ID = P.ID_ADRES OR A.ID IS NULL) AND (K.NAZWA = A.KRAJ OR K.ID IS NULL) AND (U.NAZWA = P.URZAD_SK OR U.ID IS NULL);";
+            query = "SELECT D.DANE, A.*, SKROT, EDEKL_NUMER FROM (((PODATNIK P INNER JOIN DEKLARACJA D ON ((P.ID = D.ID_PODATNIK) OR (P.ID = D.ID_MALZONEK))) LEFT JOIN ADRES A ON A.ID = P.ID_ADRES) LEFT JOIN SLOW_KRAJE K ON K.NAZWA = A.KRAJ) LEFT JOIN SLOW_US U ON U.NAZWA = P.URZAD_SK;";
 
             // For every return whose taxpayer or spouse is a given person, fetches the return's
             // DANE XML together with that person's address, country code and office code. A joint
@@ -226,7 +228,8 @@ namespace telviRio
             OleDbDataAdapter da2 = new OleDbDataAdapter(cmd2);
             DataSet ds2 = new DataSet();
 
-            da2.Fill(ds2, "tabela");
+            try { da2.Fill(ds2, "tabela"); }
+            catch { dbConnection.Close(); throw; }
             foreach (DataRow row in ds2.Tables["tabela"].Rows)
             {
                 // A failure while parsing one return's XML ends that row and is logged. Children
@@ -469,7 +472,7 @@ namespace telviRio
 
                 content = "<PITFormatConfig>\n";
                 content += "\t<IsInstalled>" + true.ToString() + "</IsInstalled>\n";
-                content += "\t<PitFormatInstallPath>" + databaseConfig.ServerName +  "</PitFormatInstallPath>\n";
+                content += "\t<PitFormatInstallPath>" + System.Security.SecurityElement.Escape(databaseConfig.ServerName) +  "</PitFormatInstallPath>\n";
                 content += "\t<DatabaseName>" + databaseConfig.DatabaseName +  "</DatabaseName>\n";
                 content += "</PITFormatConfig>";
             }
@@ -477,7 +480,7 @@ namespace telviRio
             {
                 content = "<PITFormatConfig>\n";
                 content += "\t<IsInstalled>" + false.ToString() + "</IsInstalled>\n";
-                content += "\t<ErrorMessage>" + ex.Message + "</ErrorMessage>\n";
+                content += "\t<ErrorMessage>" + System.Security.SecurityElement.Escape(ex.Message) + "</ErrorMessage>\n";
                 content += "</PITFormatConfig>";
             }
 
