@@ -125,7 +125,7 @@ namespace telviRio
                                 vRecord.MiejscowoscZameldowanie = vRecord.Miejscowosc;
                                 vRecord.KodPocztowyZameldowanie = vRecord.KodPocztowy;
                                 vRecord.PocztaZameldowanie = vRecord.Poczta;
-                                vRecord.dataUrodzenia = (sqlite_datareader["RokUrodzenia"].ToString() != "0") ? String.Format("{0}-{1:D2}-{2:D2}", sqlite_datareader["RokUrodzenia"].ToString(), sqlite_datareader["MiesiacUrodzenia"].ToString(), sqlite_datareader["DzienUrodzenia"].ToString()) : "";
+                                vRecord.dataUrodzenia = (sqlite_datareader["RokUrodzenia"].ToString() != "0") ? String.Format("{0}-{1}-{2}", sqlite_datareader["RokUrodzenia"].ToString(), sqlite_datareader["MiesiacUrodzenia"].ToString().PadLeft(2, '0'), sqlite_datareader["DzienUrodzenia"].ToString().PadLeft(2, '0')) : "";
                                 vRecord.pierwszeImie = sqlite_datareader["Imie1"].ToString();
                                 vRecord.drugieImie = sqlite_datareader["Imie2"].ToString();
                                 vRecord.pierwszeImiePrzedst = sqlite_datareader["Imie"].ToString();
@@ -150,6 +150,7 @@ namespace telviRio
                             }
                             Log.LogMsg("Błąd podczas parsowania zapytania SELECT k.Nazwisko AS k_Nazwisko, t.Nazwisko AS t_Nazwisko, k.Nazwa AS k_Nazwa, k.*, t.* FROM Kontrahent k LEFT JOIN Kontakt t ON t.Kontrahent_id = k.Id;" + ex.TargetSite + " " + ex.Message + " " + ex.StackTrace);
                             Log.LogMsg("Error cause object: " + sw.ToString());
+                            throw;
                         }
                     }
                 }
@@ -230,7 +231,7 @@ namespace telviRio
                                     vRecord.REGON = sqlite_datareader["Regon"].ToString();
                                     vRecord.PESEL = sqlite_datareader["Pesel"].ToString();
                                     vRecord.Telefon = sqlite_datareader["Telefon"].ToString();
-                                    vRecord.IBAN = sqlite_datareader["Fax"].ToString();
+                                    vRecord.Faks = sqlite_datareader["Fax"].ToString();
                                     vRecord.mailPrzedst = sqlite_datareader["Email"].ToString();
 
                                     vRecord.plec = (sqlite_datareader["Plec"].ToString() == "1") ? "K" : "M";
@@ -245,7 +246,7 @@ namespace telviRio
                                     vRecord.MiejscowoscZameldowanie = vRecord.Miejscowosc;
                                     vRecord.KodPocztowyZameldowanie = vRecord.KodPocztowy;
                                     vRecord.PocztaZameldowanie = vRecord.Poczta;
-                                    vRecord.dataUrodzenia = (sqlite_datareader["RokUrodzenia"].ToString() != "0") ? String.Format("{0}-{1:D2}-{2:D2}", sqlite_datareader["RokUrodzenia"].ToString(), sqlite_datareader["MiesiacUrodzenia"].ToString(), sqlite_datareader["DzienUrodzenia"].ToString()) : "";
+                                    vRecord.dataUrodzenia = (sqlite_datareader["RokUrodzenia"].ToString() != "0") ? String.Format("{0}-{1}-{2}", sqlite_datareader["RokUrodzenia"].ToString(), sqlite_datareader["MiesiacUrodzenia"].ToString().PadLeft(2, '0'), sqlite_datareader["DzienUrodzenia"].ToString().PadLeft(2, '0')) : "";
                                     vRecord.pierwszeImie = sqlite_datareader["Imie1"].ToString();
                                     vRecord.drugieImie = sqlite_datareader["Imie2"].ToString();
                                     vRecord.pierwszeImiePrzedst = sqlite_datareader["Imie"].ToString();
@@ -270,6 +271,7 @@ namespace telviRio
                                 }
                                 Log.LogMsg("Błąd podczas parsowania zapytania SELECT k.Nazwisko AS k_Nazwisko, t.Nazwisko AS t_Nazwisko, k.Nazwa AS k_Nazwa, k.*, t.* FROM Kontrahent k LEFT JOIN Kontakt t ON t.Kontrahent_id = k.Id;" + ex.TargetSite + " " + ex.Message + " " + ex.StackTrace);
                                 Log.LogMsg("Error cause object: " + sw.ToString());
+                                throw;
                             }
                         }
                     }
@@ -281,7 +283,7 @@ namespace telviRio
             }
             catch
             {
-
+                throw;
             }
             return vResult;
         }
@@ -362,7 +364,7 @@ namespace telviRio
                 PersonCompanyRecord vRecord = new PersonCompanyRecord();
                 vRecord.czyFirma = (drSelect[i]["IdentyfikatorPodatkowy"].ToString() == "PESEL") ? "2" : "1";
                 vRecord.czyPESEL = (drSelect[i]["IdentyfikatorPodatkowy"].ToString() == "PESEL") ? "2" : "1";
-                vRecord.dataUrodzenia = (drSelect[i]["RokUrodzenia"].ToString() != "0") ? String.Format("{0}-{1:D2}-{2:D2}", drSelect[i]["RokUrodzenia"].ToString(), drSelect[i]["MiesiacUrodzenia"].ToString(), drSelect[i]["DzienUrodzenia"].ToString()) : "";
+                vRecord.dataUrodzenia = (drSelect[i]["RokUrodzenia"].ToString() != "0") ? String.Format("{0}-{1}-{2}", drSelect[i]["RokUrodzenia"].ToString(), drSelect[i]["MiesiacUrodzenia"].ToString().PadLeft(2, '0'), drSelect[i]["DzienUrodzenia"].ToString().PadLeft(2, '0')) : "";
                 vRecord.ID_Knt_KntId = drSelect[i]["Id"].ToString();
                 vRecord.RodzajPodatnika = (drSelect[i]["StatusPrawny"].ToString() == "PODMIOT_NIEBEDACY_OSOBA_FIZYCZNA") ? "1" : "2";
                 vRecord.nazwa = drSelect[i]["NazwaSkrocona"].ToString();
@@ -415,12 +417,12 @@ namespace telviRio
                 vRecord.MiejscowoscZameldowanie = vRecord.Miejscowosc;
                 vRecord.KodPocztowyZameldowanie = vRecord.KodPocztowy;
                 vRecord.PocztaZameldowanie = vRecord.Poczta;
-                vRecord.dataUrodzenia = (drSelect[i]["RokUrodzenia"].ToString() != "0") ? String.Format("{0}-{1:D2}-{2:D2}", drSelect[i]["RokUrodzenia"].ToString(), drSelect[i]["MiesiacUrodzenia"].ToString(), drSelect[i]["DzienUrodzenia"].ToString()) : "";
+                vRecord.dataUrodzenia = (drSelect[i]["RokUrodzenia"].ToString() != "0") ? String.Format("{0}-{1}-{2}", drSelect[i]["RokUrodzenia"].ToString(), drSelect[i]["MiesiacUrodzenia"].ToString().PadLeft(2, '0'), drSelect[i]["DzienUrodzenia"].ToString().PadLeft(2, '0')) : "";
                 vRecord.pierwszeImie = drSelect[i]["Imie1"].ToString();
                 vRecord.drugieImie = drSelect[i]["Imie2"].ToString();
                 vRecord.nazwiskoRodowe = drSelect[i]["NazwiskoPanienskie"].ToString();
                 vRecord.obywatelstwo = drSelect[i]["Obywatelstwo"].ToString();
-                vRecord.title = (vRecord.czyPESEL == "2") ? drSelect[i]["Imie1"].ToString() + drSelect[i]["Nazwisko"].ToString() : drSelect[i]["Nazwa"].ToString();
+                vRecord.title = (vRecord.czyPESEL == "2") ? drSelect[i]["Imie1"].ToString() + " " + drSelect[i]["Nazwisko"].ToString() : drSelect[i]["Nazwa"].ToString();
                 vResult.PersonCompanyList.Add(vRecord);
             }
             return vResult;
@@ -459,9 +461,10 @@ namespace telviRio
                 String lines = "";
             try
             {
+                if (DatabasePath == null) throw new FileNotFoundException();
                 lines = "<GofinConfig>\n";
                 lines = lines + "\t<IsInstalled>" + true.ToString() + "</IsInstalled>\n";
-                lines = lines + "\t<GofinDatabase>" + DatabasePath + "</GofinDatabase>\n";
+                lines = lines + "\t<GofinDatabase>" + System.Security.SecurityElement.Escape(DatabasePath) + "</GofinDatabase>\n";
                 lines = lines + "</GofinConfig>";
             }
             catch
