@@ -63,9 +63,8 @@ namespace telviRio
         }
 
         /// <summary>
-        /// Always returns a profile titled "domyślna". If the connection fails, the error is
-        /// swallowed and the profile comes back with an empty list. If a row fails, reading stops
-        /// there and the rows already added are kept.
+        /// Returns a profile titled "domyślna". If the connection fails, or a row fails (that one is
+        /// logged first), the error reaches the caller.
         /// </summary>
         public ProfileRecord ReadDatabaseData()
         {
@@ -138,6 +137,7 @@ namespace telviRio
                         {}
                         Log.LogMsg("Błąd podczas parsowania zapytania " + "SSELECT * FROM OSOBYF" + ", " + ex.TargetSite?.ToString() + " " + ex.Message + " " + ex.StackTrace);
                         Log.LogMsg("Error cause object: " + stringWriter.ToString());
+                        throw;
                     }
                     }
                 }
@@ -149,7 +149,7 @@ namespace telviRio
                 }
             }
             catch
-            {}
+            { throw; }
             return profile;
         }
 
@@ -205,11 +205,10 @@ namespace telviRio
             String content = "";
 
             content = "<IpsConfig>\n";
-            // IsInstalled depends only on DatabasePath being non-null. The empty string that
-            // ReadRegistry sets for a missing file therefore still gives True, with an empty
-            // install path.
-            content += "\t<IsInstalled>" + (DatabasePath != null).ToString() + "</IsInstalled>\n";
-            content += "\t<IpsInstallPath>" + DatabasePath + "</IpsInstallPath>\n";
+            // IsInstalled depends only on DatabasePath being non-empty. The empty string that
+            // ReadRegistry sets for a missing file therefore gives False.
+            content += "\t<IsInstalled>" + (!String.IsNullOrEmpty(DatabasePath)).ToString() + "</IsInstalled>\n";
+            content += "\t<IpsInstallPath>" + System.Security.SecurityElement.Escape(DatabasePath) + "</IpsInstallPath>\n";
             content += "</IpsConfig>";
 
             StreamWriter file = new StreamWriter(configFile);
