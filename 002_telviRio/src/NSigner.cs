@@ -166,6 +166,7 @@ namespace telviRio
                 }
                 catch
                 {
+                    FileStream inFile = null, outFile = null;
                     try
                     {
                         SBMessages.TElMessageSigner s = new SBMessages.TElMessageSigner();
@@ -178,7 +179,7 @@ namespace telviRio
                         s.IncludeCertificates = true;
                         s.IncludeChain = true;
 
-                        FileStream inFile = File.OpenRead(files[i]);
+                        inFile = File.OpenRead(files[i]);
                         // A single authenticated attribute is set. Its value is the same data OID
                         // that SignXmlFile puts in its ContentInfo.
                         s.AuthenticatedAttributes.Count = 1;
@@ -187,7 +188,7 @@ namespace telviRio
                         // The signature is written to a temporary file first, and the original is
                         // replaced only after Sign finishes with non-empty output.
                         string tmpFile = Path.GetTempFileName();
-                        FileStream outFile = File.Open(tmpFile, FileMode.Truncate);
+                        outFile = File.Open(tmpFile, FileMode.Truncate);
                         s.Sign(inFile, outFile, false, 0);
                         inFile.Close();
                         // Empty output is turned into an exception, so the outer catch falls back
@@ -196,15 +197,17 @@ namespace telviRio
                         outFile.Close();
                         File.Delete(files[i]);
                         File.Move(tmpFile, files[i]);
-                        break;
+                        continue;
                     }
                     catch
                     {
+                        if (inFile != null) inFile.Close();
+                        if (outFile != null) outFile.Close();
                         MsgBox.Show("Podpisywanie za pomocą dodatkowego systemu podpisu. Naciśnij OK aby kontynuować", "Informacja", MessageBoxButtons.OK, MessageBoxIcon.Information, MessageBoxDefaultButton.Button1);
                         // isSha256(hash) == 3 holds for every hash mode except "pkcs" and "bes",
                         // and that result becomes the sha256 flag of the SignedCms signer.
                         SignXmlFile(files[i], certID, isSha256(hash) == 3);
-                        break;
+                        continue;
                     }
                 }
 
@@ -434,6 +437,7 @@ namespace telviRio
                     // Close(true) writes the signed document back to the file stream it was opened
                     // from.
                     doc.Close(needsSaving);
+                    fs.Close();
                 }
             }
         }
