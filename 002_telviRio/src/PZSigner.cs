@@ -136,6 +136,8 @@ namespace telviRio
 			this.Controls.Add( this.nokeyboard );
 			this.Controls.Add( this.browser );
 			this.Text = "Podpisywanie poprzez system e-PUAP...";
+			this.ResumeLayout( false );
+			this.PerformLayout();
 		}
 
 
