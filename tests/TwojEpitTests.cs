@@ -63,11 +63,17 @@ public class TwojEpitTests
         return answer.ToString();
     }
 
-    [Fact]
-    public void SocketServer_AnswersProgressOfTheSiteFlow()
+    [Theory]
+    [InlineData(0)]
+    [InlineData(1500)] // the port is still held (as by an earlier run) when the server first tries it
+    public void SocketServer_AnswersProgressOfTheSiteFlow(int portHeldMs)
     {
         int port = FreePort();
+        var held = new TcpListener(IPAddress.Loopback, port);
+        if (portHeldMs > 0) held.Start();
         var p = Run(NewDir(), "start_socket_server", "wynik.txt", port.ToString());
+        Thread.Sleep(portHeldMs);
+        held.Stop();
         try
         {
             string answer = Exchange(port, "<data><podatnikInput><NIPPESEL>85010112345</NIPPESEL><dataUrodzenia>01.01.1985</dataUrodzenia>"
@@ -75,7 +81,7 @@ public class TwojEpitTests
                 + "</podatnikInput><malzonekInput><NIPPESEL>null</NIPPESEL></malzonekInput></data>", "10%");
             Assert.Contains("{\"type\":\"msg\",\"value\":\"Wczytywanie danych z portalu podatki.gov.pl 10%\",\"status\":0}|||||", answer);
         }
-        finally { p.Kill(); p.WaitForExit(); }
+        finally { if (!p.HasExited) p.Kill(); p.WaitForExit(); }
     }
 
     [Fact]

@@ -154,6 +154,7 @@ namespace telviRio
                 try
                 {
                     serverSocket = new TcpListener(IPAddress.Loopback, port);
+                    serverSocket.Start();
                 }
                 catch (System.Exception)
                 {
@@ -161,11 +162,13 @@ namespace telviRio
                     try
                     {
                         serverSocket = new TcpListener(IPAddress.Loopback, port);
+                        serverSocket.Start();
                     }
                     catch (System.Exception)
                     {
                         System.Threading.Thread.Sleep(2000);
                         serverSocket = new TcpListener(IPAddress.Loopback, port); /* 2nd try */
+                        serverSocket.Start();
                     }
                 }
 
@@ -173,7 +176,6 @@ namespace telviRio
 
                 int counter = 0;
                 clientSocket = null;
-                serverSocket.Start();
                 SaveFileLog(" >> Server Started", false);
                 clientSocket = serverSocket.AcceptTcpClient();
                 SaveFileLog(" >> Accept connection from client", false);
