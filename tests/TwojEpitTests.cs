@@ -85,6 +85,21 @@ public class TwojEpitTests
     }
 
     [Fact]
+    public void SocketServer_TakesTheSpouseZeroAmountAsNoAmount()
+    {
+        int port = FreePort();
+        var epit = new telviRio.TwojEpit(new solvetra.ParamsParser.TwojEpitParser { type = "start_socket_server", port = port });
+        // run in this process without its form: Start reads the request, answers 10% and then stops at the form's missing timer
+        var server = new Thread(() => { try { epit.Start(); } catch (NullReferenceException) { } });
+        server.Start();
+        Exchange(port, "<data><podatnikInput><NIPPESEL>85010112345</NIPPESEL></podatnikInput>"
+            + "<malzonekInput><NIPPESEL>90020254321</NIPPESEL><kwotaNadplatyZaplaty>0</kwotaNadplatyZaplaty></malzonekInput></data>", "10%");
+        Assert.True(server.Join(20000));
+        epit.Dispose();
+        Assert.Equal("0,00", epit.kwotaNadplatyZaplatyM);
+    }
+
+    [Fact]
     public void SocketServer_WithoutNipPesel_Answers401AndWritesResult()
     {
         string dir = NewDir();

@@ -222,6 +222,10 @@ namespace telviRio
                             {
                                 NIPPESELM = null;
                             }
+                            if (kwotaNadplatyZaplatyM == "0.00" || kwotaNadplatyZaplatyM == "0" || kwotaNadplatyZaplatyM == "")
+                            {
+                                kwotaNadplatyZaplatyM = "0,00";
+                            }
                         }
 
                         if (NIPPESEL == null || NIPPESEL == "")
