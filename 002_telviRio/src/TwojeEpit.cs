@@ -186,7 +186,10 @@ namespace telviRio
                 byte[] sendBytes = new byte[100000];
                 if (clientSocket.ReceiveBufferSize > 0)
                 {
-                    networkStream.Read(bytesFrom, 0, bytesFrom.Length);
+                    int received = 0, read;
+                    while (Array.IndexOf(bytesFrom, (byte)'$', 0, received) < 0 && received < bytesFrom.Length
+                        && (read = networkStream.Read(bytesFrom, received, bytesFrom.Length - received)) > 0)
+                        received += read;
                     string dataFromClient = Encoding.UTF8.GetString(bytesFrom);
                     int idx = dataFromClient.IndexOf("$");
                     if (idx > -1)
