@@ -33,6 +33,7 @@ namespace solvetra.ParamsParser
 
         public override void parse(string[] args)
         {
+            this.argumentsExpectedCount = args[0] == "epit" ? 14 : args[0].StartsWith("start_socket_server") ? 3 : 2;
             if (args.Length >= this.argumentsExpectedCount)
             {
                 int currentArgIndex = 0;
@@ -70,7 +71,7 @@ namespace solvetra.ParamsParser
             }
             else
             {
-                new LogWriter("FileSign should run with parameters count: " + this.argumentsExpectedCount + ", parameters received: " + args.Length, false);
+                new LogWriter("TwojEpit should run with parameters count: " + this.argumentsExpectedCount + ", parameters received: " + args.Length, false);
             }
         }
     }
