@@ -69,7 +69,7 @@ namespace telviRio
 				File.Delete( filePath ); ;
 			}
 
-			StreamWriter fileToCreate = new StreamWriter( filePath );
+			StreamWriter fileToCreate = new StreamWriter( filePath, false, Encoding.Unicode );
 			fileToCreate.WriteLine( sww.ToString() );
 			fileToCreate.Flush();
 			fileToCreate.Close();

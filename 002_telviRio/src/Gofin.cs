@@ -311,7 +311,7 @@ namespace telviRio
             XmlSerializer serializer = new XmlSerializer(importData.GetType());
             XmlSerializerNamespaces ns = new XmlSerializerNamespaces();
             serializer.Serialize(sw, importData, ns);
-            StreamWriter writer = new StreamWriter(fileOut);
+            StreamWriter writer = new StreamWriter(fileOut, false, Encoding.Unicode);
             writer.WriteLine(sw.ToString());
             writer.Flush();
             writer.Close();
@@ -443,7 +443,7 @@ namespace telviRio
             XmlSerializer serializer = new XmlSerializer(importData.GetType());
             XmlSerializerNamespaces ns = new XmlSerializerNamespaces();
             serializer.Serialize(sw, importData, ns);
-            StreamWriter writer = new StreamWriter(fileOut);
+            StreamWriter writer = new StreamWriter(fileOut, false, Encoding.Unicode);
             writer.WriteLine(sw.ToString());
             writer.Flush();
             writer.Close();

@@ -185,7 +185,7 @@ namespace telviRio
 
             xmlSerializer.Serialize(xmlStringWriter, data, ns);
             
-            StreamWriter file = new StreamWriter(fileOut);
+            StreamWriter file = new StreamWriter(fileOut, false, Encoding.Unicode);
             file.WriteLine(xmlStringWriter.ToString());
             file.Flush();
             file.Close();

@@ -446,7 +446,7 @@ namespace telviRio
 
             xmlSerializer.Serialize(xmlStringWriter, data, ns);
 
-            StreamWriter file = new StreamWriter(filePath);
+            StreamWriter file = new StreamWriter(filePath, false, Encoding.Unicode);
             file.WriteLine(xmlStringWriter.ToString());
             file.Flush();
             file.Close();
