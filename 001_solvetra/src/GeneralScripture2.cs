@@ -78,8 +78,11 @@ namespace solvetra
                     "\n Zostaną podpisane tylko pliki PDF. Inne pliki niż PDF nie zostaną podpisane (liczba innych plików: 1). ";
                 string newAttachmentSignMethod = messageBoxRadio.FormRadioBox(title, description, items, "Wybierz metodę podpisu", currentAttachmentSignMethod, text);
 
-                settings.AttachmentSignMethod = newAttachmentSignMethod;
-                settings.Save();
+                if (!string.IsNullOrEmpty(newAttachmentSignMethod))
+                {
+                    settings.AttachmentSignMethod = newAttachmentSignMethod;
+                    settings.Save();
+                }
 
                 if (newAttachmentSignMethod == classes.WelteTix.AttachmentSignMethods.ProfilZaufany)
                 {
@@ -183,7 +186,7 @@ namespace solvetra
 
             _webView = _webView2.CoreWebView2;
             _webView.NavigationCompleted += CheckUrl;
-            _webView2.Source = new Uri("https://moj.gov.pl/pismo-ogolne/usluga-online/pages/xf/create.do?xFormsAppName=PismoOgolneDoPodmiotuPublicznego&amp;xFormsFormName=Wniosek&amp;xFormsOrigin=EXTERNAL");
+            _webView2.Source = new Uri("https://moj.gov.pl/pismo-ogolne/usluga-online/pages/xf/create.do?xFormsAppName=PismoOgolneDoPodmiotuPublicznego&xFormsFormName=Wniosek&xFormsOrigin=EXTERNAL");
         }
 
         protected override void BrowserScratch_FormClosed(object sender, FormClosedEventArgs e)
@@ -555,7 +558,7 @@ namespace solvetra
             var nfWid = await _webView2.ExecuteScriptAsync("window.sessionStorage.getItem('NF_WID')");
             nfWid = nfWid.Trim(new char[] { '"' });
 
-            string response = await generalFunctionsObj.readRequest( _departmentsUrl + _paramsParser.departmentName, "application/json", "GET", null, _webView2, new String[] { "NF_WID: " + nfWid});
+            string response = await generalFunctionsObj.readRequest( _departmentsUrl + Uri.EscapeDataString(_paramsParser.departmentName), "application/json", "GET", null, _webView2, new String[] { "NF_WID: " + nfWid});
             
             int foundName = 0;
             string debugText = "";
@@ -654,8 +657,8 @@ namespace solvetra
             sendData = sendData.Replace("[Zalaczniki]", attachements);
             sendData = sendData.Replace("[TytulPisma]", T(_paramsParser.sgnatureTitle));
             sendData = sendData.Replace("[TrescPisma]", T(_paramsParser.sgnatureDescription));
-            sendData = sendData.Replace("[RodzajPisma]", _paramsParser.signatureKind);
-            sendData = sendData.Replace("[NazwaInnegoRodzajuPisma]",_paramsParser.signatureKindOther);
+            sendData = sendData.Replace("[RodzajPisma]", T(_paramsParser.signatureKind));
+            sendData = sendData.Replace("[NazwaInnegoRodzajuPisma]",T(_paramsParser.signatureKindOther));
 
             response = await generalFunctionsObj.readRequest("https://moj.gov.pl/nforms/api/PismoOgolneDoPodmiotuPublicznego/4.0.32/form-data", "application/json", "POST", sendData, _webView2, new String[] { "NF_WID: " + nfWid });
 
@@ -674,7 +677,8 @@ namespace solvetra
         {
             if (s != null)
             {
-                return s.Replace("\"", "\\\"");
+                string json = JsonConvert.ToString(s);
+                return json.Substring(1, json.Length - 2);
             }
             return "";
         }
