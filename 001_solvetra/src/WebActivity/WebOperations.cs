@@ -25,6 +25,10 @@ namespace solvetra.WebActivity
             {
                 return false;
             }
+            catch (System.UnauthorizedAccessException)
+            {
+                return false;
+            }
             return true;
         }
 
