@@ -56,43 +56,46 @@ namespace solvetra.WelteTix
             HttpWebRequest http_wr = (HttpWebRequest)WebRequest.Create(url);
             System.Net.Cache.HttpRequestCachePolicy httpRequestCachePolicy = new System.Net.Cache.HttpRequestCachePolicy(System.Net.Cache.HttpRequestCacheLevel.NoCacheNoStore);
             http_wr.CachePolicy = httpRequestCachePolicy;
-            http_wr.Referer = driver.Source.AbsoluteUri;
-            var userAgent = await driver.ExecuteScriptAsync("navigator.userAgent");
-            http_wr.UserAgent = userAgent.Trim(new char[] { '\"' });
-
-            var cookies = await driver.CoreWebView2.CookieManager.GetCookiesAsync(driver.Source.AbsoluteUri);
-            if (http_wr.CookieContainer == null)
-                http_wr.CookieContainer = new CookieContainer();
-            
-            string cookieString = "";
-            foreach (var coockie in cookies)
+            if (driver != null)
             {
-                int i = coockie.Name.IndexOf("~");
+                http_wr.Referer = driver.Source.AbsoluteUri;
+                var userAgent = await driver.ExecuteScriptAsync("navigator.userAgent");
+                http_wr.UserAgent = userAgent.Trim(new char[] { '\"' });
+
+                var cookies = await driver.CoreWebView2.CookieManager.GetCookiesAsync(driver.Source.AbsoluteUri);
+                if (http_wr.CookieContainer == null)
+                    http_wr.CookieContainer = new CookieContainer();
+            
+                string cookieString = "";
+                foreach (var coockie in cookies)
+                {
+                    int i = coockie.Name.IndexOf("~");
                 
-                if(cookieString != "")
-                {
-                    cookieString += "; ";
-                }
-                cookieString += coockie.Name + "="+ coockie.Value;
-                var cc = new Cookie(coockie.Name, coockie.Value, coockie.Path, coockie.Domain);
-                cc.Expires = coockie.Expires;
-                cc.HttpOnly = coockie.IsHttpOnly;
-                cc.Secure = coockie.IsSecure;
-                http_wr.CookieContainer.Add(cc);
+                    if(cookieString != "")
+                    {
+                        cookieString += "; ";
+                    }
+                    cookieString += coockie.Name + "="+ coockie.Value;
+                    var cc = new Cookie(coockie.Name, coockie.Value, coockie.Path, coockie.Domain);
+                    cc.Expires = coockie.Expires;
+                    cc.HttpOnly = coockie.IsHttpOnly;
+                    cc.Secure = coockie.IsSecure;
+                    http_wr.CookieContainer.Add(cc);
 
-                if(coockie.Name == "XSRF-TOKEN")
-                {
-                    http_wr.Headers.Add("X-XSRF-TOKEN", coockie.Value);
-                }
+                    if(coockie.Name == "XSRF-TOKEN")
+                    {
+                        http_wr.Headers.Add("X-XSRF-TOKEN", coockie.Value);
+                    }
 
-                if (coockie.Name == "CSRF-TOKEN")
-                {
-                    http_wr.Headers.Add("X-CSRF-TOKEN", coockie.Value);
-                }
+                    if (coockie.Name == "CSRF-TOKEN")
+                    {
+                        http_wr.Headers.Add("X-CSRF-TOKEN", coockie.Value);
+                    }
 
-                if (coockie.Name == "TabID")
-                {
-                    http_wr.Headers.Add(coockie.Name, coockie.Value);
+                    if (coockie.Name == "TabID")
+                    {
+                        http_wr.Headers.Add(coockie.Name, coockie.Value);
+                    }
                 }
             }
 
