@@ -3,6 +3,9 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
@@ -12,6 +15,7 @@ using solvetra.classes.FileOperation;
 using solvetra.classes.WelteTix;
 using solvetra.ParamsParser;
 using solvetra.WebActivity;
+using solvetra.WelteTix;
 using Xunit;
 
 // S3 pismo_ogolne, S4 pismo_ogolne_new, S5 e-ZUS, S6 e-Płatnik. Paths that end in Environment.Exit run as solveTra.exe child processes.
@@ -125,6 +129,53 @@ public class ScriptureZusTests : IDisposable
         var run = RunUntil(() => CloseWindow("Podpisywanie za"), "pismo_ogolne_new", result, "jan", B64("x"), "/us/skrytka", B64("Urząd"), "wniosek", "", B64("T"), B64("D"), attachments);
         Assert.Equal(0, run.code);
         Assert.Equal("{\"status\":100,\"value\":\"Operacja została przerwana przez użytkownika\",\"type\":\"err\"}", File.ReadAllText(result));
+    }
+
+    [Fact]
+    public void S4_PismoOgolneNew_NoAttachments_OpensFormPageWithPlainQuery_UnreachableEndsInStatus400()
+    {
+        string result = Path.Combine(dir, "s4.txt");
+        var run = Run("pismo_ogolne_new", result, "jan", B64("x"), "/us/skrytka", B64("Urząd"), "wniosek", "", B64("T"), B64("D"), Path.Combine(dir, "brak"));
+        Assert.Equal(0, run.code);
+        Assert.Equal("{\"status\":400,\"value\":\"Nie ma połączenia z internetem w Edge dla strony: https://moj.gov.pl/pismo-ogolne/usluga-online/pages/xf/create.do?xFormsAppName=PismoOgolneDoPodmiotuPublicznego&xFormsFormName=Wniosek&xFormsOrigin=EXTERNAL. Prosimy włączyć internet i spróbować ponownie\",\"type\":\"err\"}", File.ReadAllText(result));
+    }
+
+    // The letter's texts go into the hand-built form JSON, which only the server's answers reach, so its escape is called directly.
+    [Fact]
+    public void PismoOgolne_MultiLineLetterText_EscapedForJson()
+    {
+        using (var letter = new GeneralScripture2(null))
+        {
+            var escape = typeof(GeneralScripture2).GetMethod("T", BindingFlags.NonPublic | BindingFlags.Instance);
+            Assert.Equal("Wiersz 1\\r\\nWiersz 2\\t\\\"C:\\\\pisma\\\"", escape.Invoke(letter, new object[] { "Wiersz 1\r\nWiersz 2\t\"C:\\pisma\"" }));
+        }
+    }
+
+    [Fact]
+    public void HasWritePermissionOnFile_FileNoUserMayWrite_False()
+    {
+        Assert.False(WebOperations.HasWritePermissionOnFile("/proc/sys/kernel/ostype")); // not writable even by root
+    }
+
+    [Fact]
+    public async System.Threading.Tasks.Task ReadRequest_WithoutBrowser_ReturnsServerAnswer()
+    {
+        var free = new TcpListener(IPAddress.Loopback, 0);
+        free.Start();
+        string url = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/";
+        free.Stop();
+        using (var server = new HttpListener())
+        {
+            server.Prefixes.Add(url);
+            server.Start();
+            _ = server.GetContextAsync().ContinueWith(t =>
+            {
+                byte[] body = Encoding.UTF8.GetBytes("{\"items\":[]}");
+                t.Result.Response.OutputStream.Write(body, 0, body.Length);
+                t.Result.Response.Close();
+            });
+            Assert.Equal("{\"items\":[]}", await new GeneralFunctions2().readRequest(url + "departments?term=x", "application/json"));
+        }
     }
 
     [Fact]
