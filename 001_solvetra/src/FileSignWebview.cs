@@ -17,7 +17,7 @@ namespace solvetra
     public class FileSignWebview : WebviewProgressForm, IProject
     {
         public FileSignParser paramsParser;
-        private readonly string SiteUrl = "https://moj.gov.pl/praca-i-biznes/podpisz-dokument-elektronicznie-wykorzystaj-podpis-zaufany/usluga-online/signer/upload?xFormsAppName=SIGNER&amp;xFormsOrigin=EXTERNAL";
+        private readonly string SiteUrl = "https://moj.gov.pl/praca-i-biznes/podpisz-dokument-elektronicznie-wykorzystaj-podpis-zaufany/usluga-online/signer/upload?xFormsAppName=SIGNER&xFormsOrigin=EXTERNAL";
         private readonly string SignDocumentUrl = "https://moj.gov.pl/nforms/signer/signDocument";
         private readonly string ValidateDocumentUrl = "https://moj.gov.pl/nforms/rest/signer/file/validateDocument";
 
