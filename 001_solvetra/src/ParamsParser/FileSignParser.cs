@@ -50,7 +50,8 @@ namespace solvetra.ParamsParser
                         System.Collections.Specialized.NameValueCollection queryString = System.Web.HttpUtility.ParseQueryString(args[currentArgIndex]);
                         foreach (string key in queryString.AllKeys)
                         {
-                            browserParams.Add(key, queryString[key]);
+                            if (key != null)
+                                browserParams.Add(key, queryString[key]);
                         }
                     }
                     currentArgIndex++;

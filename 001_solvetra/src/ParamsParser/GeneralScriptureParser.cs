@@ -86,7 +86,8 @@ namespace solvetra.ParamsParser
                         NameValueCollection queryString = HttpUtility.ParseQueryString(args[currentArgIndex]);
                         foreach (string key in queryString.AllKeys)
                         {
-                            browserParams.Add(key, queryString[key]);
+                            if (key != null)
+                                browserParams.Add(key, queryString[key]);
                         }
                     }
                     currentArgIndex++;
