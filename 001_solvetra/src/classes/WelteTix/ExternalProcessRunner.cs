@@ -16,7 +16,7 @@ namespace solvetra.classes.WelteTix
             processStartInfo.Arguments = arguments;
             processStartInfo.FileName = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, pathToFile); // the program's own folder first, as Windows searches it; Mono does not
             processStartInfo.UseShellExecute = false;
-            var proc = new Process();
+            using var proc = new Process();
             proc.StartInfo = processStartInfo;
             proc.EnableRaisingEvents = true;
             proc.StartInfo.RedirectStandardError = true;
@@ -30,6 +30,7 @@ namespace solvetra.classes.WelteTix
             };
             proc.Exited += (sender, eventArgs) =>
             {
+                proc.WaitForExit(); // lets the error output be read to its end
                 ExternalProcessResponse epr = new ExternalProcessResponse() { ExitCode = proc.ExitCode };
                 _processRunning = false;
                 
