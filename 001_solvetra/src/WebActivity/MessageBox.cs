@@ -17,7 +17,7 @@ namespace solvetra.WebActivity
         public string SelectRolesForm(List<Role> roles)
         {
             // Create a new form
-            System.Windows.Forms.Form form = new System.Windows.Forms.Form();
+            using System.Windows.Forms.Form form = new System.Windows.Forms.Form();
 
             // Create a label to display the message
             System.Windows.Forms.Label label = new System.Windows.Forms.Label();
