@@ -83,7 +83,7 @@ namespace solvetra.classes.WelteTix
         private void WebView2OnCoreWebView2InitializationCompleted(object sender, Microsoft.Web.WebView2.Core.CoreWebView2InitializationCompletedEventArgs e)
         {
             webView2.EnsureCoreWebView2Async();
-            webView2Initialized = true;
+            webView2Initialized = webView2.CoreWebView2 != null;
         }
     }
 }
