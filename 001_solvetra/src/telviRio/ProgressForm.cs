@@ -189,7 +189,10 @@ namespace telviRio
                 }
             }
 
-            Text = _title + " : " + text;
+            if (InvokeRequired)
+                Invoke(new Action(() => Text = _title + " : " + text));
+            else
+                Text = _title + " : " + text;
         }
 
         private void ProgressInvoke()
