@@ -89,6 +89,29 @@ public class IntegratorTests : IDisposable
     }
 
     [Fact]
+    public void K2_CancelledK24LoginEndsWithoutClientsOrConfig()
+    {
+        string dir = Path.Combine(home, "Documents", "k24optima");
+        Directory.CreateDirectory(dir);
+        File.WriteAllLines(Path.Combine(dir, "kontrahenci.csv"), new[] { "Id;Nazwa;NIP", "1;Piekarnia;525-000-12-33" });
+        // "Dalej" on the welcome form, "Anuluj" on the K24 login
+        using (var timer = new Timer { Interval = 200 })
+        {
+            timer.Tick += (s, e) =>
+            {
+                foreach (WizardForm form in Application.OpenForms.OfType<WizardForm>().Where(f => f.Visible).ToList())
+                    ((Button)(form is K24DataForm ? form.CancelButton : form.AcceptButton)).PerformClick();
+            };
+            timer.Start();
+            try { new OptimaGuiController("localhost").Start(); }
+            finally { Application.DoEvents(); } // takes the quit message of Application.Exit, which would end the next test's dialogs
+        }
+        Assert.Contains("Uruchamiam widok połączenia z k24", Log("integrator"));
+        Assert.DoesNotContain("Pobieram listę klientów z k24", Log("integrator"));
+        Assert.False(File.Exists(Path.Combine(dir, "config.xml")));
+    }
+
+    [Fact]
     public void K3_UnreachableWaproDatabaseGivesNoCompanies()
     {
         var adapter = new WaproSqlAdapter(NoSqlServer, "WAPRO", "sa", "haslo");

@@ -102,10 +102,11 @@ namespace telviRio.integrator
             if (dbConnected)
             {
                 IntegratorLogWriter.LogWrite("Uruchamiam widok połączenia z k24");
-                ShowK24DataForm(new K24DataForm());
-
-                IntegratorLogWriter.LogWrite("Uruchamiam sekwencję integracji");
-                RunInvitationSequence();
+                if (ShowK24DataForm(new K24DataForm()))
+                {
+                    IntegratorLogWriter.LogWrite("Uruchamiam sekwencję integracji");
+                    RunInvitationSequence();
+                }
             }
             else
             {
@@ -174,9 +175,9 @@ namespace telviRio.integrator
         /// <summary>
         /// Retries by recursion: a failed authorisation reopens the same form instance, so each
         /// failed attempt adds a stack frame. Cancelling or closing the dialog exits the
-        /// application instead.
+        /// application instead and returns false, so the caller goes no further.
         /// </summary>
-        void ShowK24DataForm(K24DataForm form)
+        bool ShowK24DataForm(K24DataForm form)
         {
             System.Windows.Forms.DialogResult result = form.ShowDialog();
 
@@ -193,14 +194,16 @@ namespace telviRio.integrator
 
                 if (!k24Auth)
                 {
-                    ShowK24DataForm(form);
+                    return ShowK24DataForm(form);
                 }
 
             }
             else
             {
                 System.Windows.Forms.Application.Exit();
+                return false;
             }
+            return true;
         }
 
         protected void ShowServerDataForm(ServerDataForm form, Func<List<K24Person>> callback)
