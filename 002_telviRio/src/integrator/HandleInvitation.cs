@@ -9,7 +9,7 @@ namespace telviRio.integrator
         private readonly CalviTroServerService calviTroServerService;
         public readonly List<K24Person> peopleToInvite;
         public Dictionary<string, InvitationResponseEntry> inviteResult;
-        private HashSet<string> invitedEmailsSet;
+        private HashSet<string> invitedEmailsSet = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         public List<K24Person> statuses;
         public int totalInvitedCount;
         public HandleInvitation(CalviTroServerService calviTroServerService, List<K24Person> peopleToInvite)
