@@ -202,12 +202,12 @@ where
                             identifierType = "OTHER";
                             lastIdentifierType = "OTHER";
                         }
-                        else if (queryResult["vatUe"] != null && queryResult["address_countryCode"].ToString() != "PL")
+                        else if (!(queryResult["vatUe"] is DBNull) && queryResult["address_countryCode"].ToString() != "PL")
                         {
                             identifierType = "VATUE";
                             lastIdentifierType = "VATUE";                                
                         }
-                        else if (queryResult["nip"] != null)
+                        else if (!(queryResult["nip"] is DBNull) && queryResult["nip"].ToString() != "")
                         {
                             identifierType = "NIP";
                             lastIdentifierType = "NIP";
@@ -252,12 +252,12 @@ where
                             addresses = addresses,
                             externalId = queryResult["externalId"].ToString(),
                             companyName = queryResult["companyName"].ToString(),
-                            hasVatUe = queryResult["hasVatUe"].ToString() == "true" ? true : false,
-                            nip = queryResult["nip"] != null ? DataUtil.SanitizeNIP(queryResult["nip"].ToString(), true) : null,
-                            vatUe = queryResult["vatUe"] != null ? DataUtil.SanitizeNIP(queryResult["vatUe"].ToString(), true) : null,
+                            hasVatUe = queryResult["hasVatUe"].ToString() == "True" || queryResult["hasVatUe"].ToString() == "1",
+                            nip = !(queryResult["nip"] is DBNull) ? DataUtil.SanitizeNIP(queryResult["nip"].ToString(), true) : null,
+                            vatUe = !(queryResult["vatUe"] is DBNull) ? DataUtil.SanitizeNIP(queryResult["vatUe"].ToString(), true) : null,
                             pesel = queryResult["pesel"].ToString(),
                             regon = queryResult["regon"].ToString(),
-                            otherTaxNumber = queryResult["otherTaxNumber"] != null ? DataUtil.SanitizeNIP(queryResult["otherTaxNumber"].ToString(), true) : null,
+                            otherTaxNumber = !(queryResult["otherTaxNumber"] is DBNull) ? DataUtil.SanitizeNIP(queryResult["otherTaxNumber"].ToString(), true) : null,
                             type = queryResult["type"].ToString(),
                             title = queryResult["title"].ToString(),
                             identifierType = identifierType,
