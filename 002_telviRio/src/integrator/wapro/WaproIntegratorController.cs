@@ -133,6 +133,10 @@ namespace telviRio.integrator.wapro
             try
             {
                 var clientDataDictionary = extractClientDataFromConfigFile(profileId);
+                if (!clientDataDictionary.ContainsKey("externalId") || !clientDataDictionary.ContainsKey("pat"))
+                {
+                    throw new Exception("W pliku konfiguracyjnym wapro klient o profile-id: " + profileId + " nie ma wapro-id lub calvitro-api-token");
+                }
                 ImpExpLogWriter.LogWrite("Dane klienta z pliku konfiguracyjnego zaczytane.");
                 WaproDBDataExtractor dataExtractor = new WaproDBDataExtractor(adapter);
                 ImpExpLogWriter.LogWrite("Utworzona instancja adaptera SQL");
@@ -154,8 +158,10 @@ namespace telviRio.integrator.wapro
             catch (Exception e)
             {
                 ImpExpLogWriter.LogWrite(e.Message);
-                var errorForm = new CriticalErrorForm(e);
-                errorForm.ShowDialog();
+                using (var errorForm = new CriticalErrorForm(e))
+                {
+                    errorForm.ShowDialog();
+                }
             }
         }
 
@@ -191,6 +197,10 @@ namespace telviRio.integrator.wapro
             try
             {
                 var clientDataDictionary = extractClientDataFromConfigFile(profileId);
+                if (!clientDataDictionary.ContainsKey("pat"))
+                {
+                    throw new Exception("W pliku konfiguracyjnym wapro klient o profile-id: " + profileId + " nie ma calvitro-api-token");
+                }
 
                 ImpExpLogWriter.LogWrite("Dane klienta z pliku konfiguracyjnego zaczytane.");
 
