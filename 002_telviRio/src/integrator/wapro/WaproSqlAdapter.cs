@@ -91,7 +91,7 @@ namespace telviRio.integrator.wapro
 
         private string appendPassword(string connStringPart)
         {
-            return connStringPart+"; Password="+password;
+            return new SqlConnectionStringBuilder(connStringPart) { Password = password }.ConnectionString;
         }
         
     }
