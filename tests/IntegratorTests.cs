@@ -130,12 +130,11 @@ public class IntegratorTests : IDisposable
         File.WriteAllText(Path.Combine(dir, "config.xml"), "<config><auth><calvitro-api><url>http://localhost:8080</url></calvitro-api>" +
             "<waprodb>Server=127.0.0.1,1; Integrated Security=True; Database=WAPRO</waprodb></auth><clients><list>" +
             "<client><wapro-id>1</wapro-id><profile-id>p-1</profile-id><calvitro-api-token>pat-1</calvitro-api-token></client></list></clients></config>");
-        ImpExpLogWriter.erpName = "wapro";
-        var controller = new WaproIntegratorController { adapter = new WaproSqlAdapter(NoSqlServer, "WAPRO", null, null) };
-
+        // the sequence as the command line starts it: an error form and no success message
+        var gui = Activator.CreateInstance(typeof(telviRio.Program).Assembly.GetType("telviRio.integrator.wapro.gui.WaproGuiController"), "localhost", null);
         var closed = new List<string>();
         using (DismissDialogs(closed))
-            controller.importFromWapro("p-1");
+            gui.GetType().GetMethod("RunK24ImportSequence").Invoke(gui, new object[] { "p-1" });
 
         Assert.Equal(new[] { "CriticalErrorForm" }, closed);
         string log = Log("wapro_import_eksport");

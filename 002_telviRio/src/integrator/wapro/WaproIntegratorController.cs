@@ -127,7 +127,7 @@ namespace telviRio.integrator.wapro
 
         #region K24 Import
 
-        public void importFromWapro(String profileId)
+        public bool importFromWapro(String profileId)
         {
             ImpExpLogWriter.LogWrite("Rozpocznynam sekwencję pobierania danych dla klienta o id "+profileId + ". Data: " + DateTime.Now.ToString());
             try
@@ -154,6 +154,7 @@ namespace telviRio.integrator.wapro
                 var serviceReq = new service.wapro.WaproK24Service(calviTroServerService.invoiceUrl, clientDataDictionary["pat"], profileId);
                 string responseString = serviceReq.SendWaproDataToK24(dataDictionary);
                 ImpExpLogWriter.LogWrite("Operacja importu danych dla klienta " + profileId + " zakończona sukcesem. Data: " + DateTime.Now.ToString());
+                return true;
             }
             catch (Exception e)
             {
@@ -163,6 +164,7 @@ namespace telviRio.integrator.wapro
                     errorForm.ShowDialog();
                 }
             }
+            return false;
         }
 
         private string saveExchangeFileToWorkingDir(string serializedString, string expImpNamePart, string profileId, string extension = "json")

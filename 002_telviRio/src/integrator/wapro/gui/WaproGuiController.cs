@@ -56,8 +56,8 @@ namespace telviRio.integrator.wapro.gui
             
             if(controller.adapter != null)
             {
-                controller.importFromWapro(profileId);
-                MsgBox.Show("Dane zsynchronizowane pomyślnie");
+                if (controller.importFromWapro(profileId))
+                    MsgBox.Show("Dane zsynchronizowane pomyślnie");
 
             } else
             {
