@@ -227,8 +227,6 @@ namespace telviRio
 
             return false;
         }
-
+        #endregion
     }
 }
-
-        #endregion
