@@ -21,7 +21,7 @@ namespace telviRio
         [DllImport("user32.dll", CharSet = CharSet.Auto, SetLastError = true)]
         private static extern bool AppendMenu(IntPtr hMenu, int uFlags, int uIDNewItem, string lpNewItem);
 
-        private int SYSMENU_ABOUT_ID = 1;
+        private int SYSMENU_SHOW_BROWSER_ID = 1;
 
         #endregion
 
@@ -33,14 +33,14 @@ namespace telviRio
                 return; // user32's system menu exists only on Windows; Ctrl+Y still shows the browser
             IntPtr hMenu = GetSystemMenu(this.Handle, false);
             AppendMenu(hMenu, MF_SEPARATOR, 0, string.Empty);
-            AppendMenu(hMenu, MF_STRING, SYSMENU_ABOUT_ID, "&Pokaż przeglądarkę");
+            AppendMenu(hMenu, MF_STRING, SYSMENU_SHOW_BROWSER_ID, "&Pokaż przeglądarkę");
         }
 
         protected override void WndProc(ref Message m)
         {
             base.WndProc(ref m);
 
-            if ((m.Msg == WM_SYSCOMMAND) && ((int)m.WParam == SYSMENU_ABOUT_ID))
+            if ((m.Msg == WM_SYSCOMMAND) && ((int)m.WParam == SYSMENU_SHOW_BROWSER_ID))
             {
                 ShowBrowser(true);
             }
