@@ -204,7 +204,7 @@ namespace telviRio
         #region EVENTS
         protected void BrowserScratch_KeyDown(object sender, KeyEventArgs e)
         {
-            if (e.Control == true && e.KeyValue == 89)
+            if (e.Control == true && e.KeyCode == Keys.Y)
                 ShowBrowser(true);
         }
         #endregion
