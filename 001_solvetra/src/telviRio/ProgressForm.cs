@@ -132,7 +132,7 @@ namespace telviRio
         {
             if (!force)
                 return;
-            var b = false;
+            var written = false;
             do
             {
                 try
@@ -150,13 +150,13 @@ namespace telviRio
                         file.Close();
                     }
 
-                    b = true;
+                    written = true;
                 }
                 catch (System.Exception)
                 {
                     Thread.Sleep(100);
                 }
-            } while (!b);
+            } while (!written);
         }
 
         protected virtual void ThreadAbortFunction(int exitCode, string outData)
