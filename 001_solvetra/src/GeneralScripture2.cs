@@ -272,11 +272,11 @@ namespace solvetra
                     Progress(80, "Pobieranie UPP");
                     for (int i = 0; i < 10; i++)
                     {
-                        string name = (string)await _getElementById("threadsForm:threadsDataTable:" + i + ":linkSubjectThread", ".innerText");
+                        string name = await _getElementById("threadsForm:threadsDataTable:" + i + ":linkSubjectThread", ".innerText");
                         if (name == _paramsParser.sgnatureTitle + ".xml")
                         {
                             _clickElementById("threadsForm:threadsDataTable:" + i + ":linkSubjectThread");
-                            string url = (string)await _getElementById("threadsForm:threadsDataTable:" + i + ":threadDocumentsDataTable:" + i + ":linkSubject1", ".href", 10000);
+                            string url = await _getElementById("threadsForm:threadsDataTable:" + i + ":threadDocumentsDataTable:" + i + ":linkSubject1", ".href", 10000);
                             if (url != null && url != "")
                             {
                                 url = "https://epuap.gov.pl/warehouse/feDocContent?id=" + url.Substring(60) + "&type=EPUAP_XML";
@@ -336,7 +336,7 @@ namespace solvetra
                     Progress(30, "Logowanie");
                     _setValueElementById("loginForm:login", _paramsParser.epuapLogin);
                     _setValueElementById("loginForm:hasło", _paramsParser.epuapPass);
-                    string login = (string)await _getElementById("nFormsErrorMessage", ".innerText", 0);
+                    string login = await _getElementById("nFormsErrorMessage", ".innerText", 0);
                     if (login == null)
                     {
                         await _webView.ExecuteScriptAsync("setTimeout(function(){document.getElementById('loginForm:loginButton').click();}, 3500);");
