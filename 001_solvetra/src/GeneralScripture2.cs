@@ -336,8 +336,8 @@ namespace solvetra
                     Progress(30, "Logowanie");
                     _setValueElementById("loginForm:login", _paramsParser.epuapLogin);
                     _setValueElementById("loginForm:hasło", _paramsParser.epuapPass);
-                    string login = await _getElementById("nFormsErrorMessage", ".innerText", 0);
-                    if (login == null)
+                    string errorMessage = await _getElementById("nFormsErrorMessage", ".innerText", 0);
+                    if (errorMessage == null)
                     {
                         await _webView.ExecuteScriptAsync("setTimeout(function(){document.getElementById('loginForm:loginButton').click();}, 3500);");
                     } else
