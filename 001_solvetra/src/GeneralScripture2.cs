@@ -560,7 +560,7 @@ namespace solvetra
 
             string response = await generalFunctionsObj.readRequest( _departmentsUrl + Uri.EscapeDataString(_paramsParser.departmentName), "application/json", "GET", null, _webView2, new String[] { "NF_WID: " + nfWid});
             
-            int foundName = 0;
+            int departmentIndex = 0;
             string debugText = "";
             String sendData = "{\"Dokument\":{\"DaneDokumentu\":{\"idWybranegoBankuDlaPlatnosciKIR\":null,\"Adresat\":{\"Instytucja\":{\"Id\":\"[Id]\",\"NazwaInstytucji\":\"[NazwaInstytucji]\",\"Adres\":{\"KodPocztowy\":\"[KodPocztowy]\",\"Poczta\":\"[Poczta]\",\"Miejscowosc\":\"[Miejscowosc]\",\"Ulica\":\"[Ulica]\",\"Budynek\":\"[Budynek]\",\"Lokal\":\"[Lokal]\",\"Kraj\":\"[Kraj]\",\"Wojewodztwo\":\"[Wojewodztwo]\",\"Powiat\":\"[Powiat]\",\"Gmina\":\"[Gmina]\"},\"Kontakt\":{\"Email\":\"\",\"Telefon\":\"\"}},\"platnoscOnlineDostepna\":false},\"Adresaci\":[{\"name\":null,\"value\":null}],\"Nadawca\":{\"Osoba\":{\"PESEL\":\"[PESEL]\",\"Imie\":\"[Imie]\",\"ImieDrugie\":\"[DrugieImie]\",\"Nazwisko\":\"[Nazwisko]\",\"Adres\":{\"KodPocztowy\":\"\",\"Poczta\":\"\",\"Miejscowosc\":\"\",\"Ulica\":\"\",\"Budynek\":\"\",\"Lokal\":\"\",\"SkrytkaPocztowa\":\"\",\"Kraj\":\"\",\"Wojewodztwo\":\"\",\"Powiat\":\"\",\"Gmina\":\"\"},\"Kontakt\":{\"Email\":\"[Email]\",\"Telefon\":\"[Telefon]\"}}}},\"TrescDokumentu\":{\"PowodZlozeniaWniosku\":1,\"K1\":{\"Imie\":\"[Imie]\",\"Nazwisko\":\"[Nazwisko]\",\"NazwiskoCzlonPierwszy\":\"[Nazwisko]\",\"PESEL\":\"[PESEL]\",\"ZalacznikiDoPisma\":[[ZalacznikiDoPisma]],\"RodzajPisma\":\"[RodzajPisma]\",\"NazwaInnegoRodzajuPisma\":\"[NazwaInnegoRodzajuPisma]\",\"TytulPisma\":\"[TytulPisma]\",\"TrescPisma\":\"[TrescPisma]\",\"RezygnacjaEpuap\":false,\"RezygnacjaEpuapTekst\":null,\"AdresDoKorespondencji\":{\"wojewodztwo\":\"\",\"powiat\":\"\",\"gmina\":\"\",\"miejscowosc\":\"\",\"kodPocztowy\":\"\",\"ulica\":\"\",\"numerDomu\":\"\",\"numerLokalu\":\"\"}}},\"Zalaczniki\":[[Zalaczniki]]}}";
             try
@@ -571,8 +571,8 @@ namespace solvetra
                 string departmentUri;
                 do
                 {
-                    dataText = departments["items"][foundName];
-                    foundName++;
+                    dataText = departments["items"][departmentIndex];
+                    departmentIndex++;
                     departmentText = (string)dataText["text"];
                     departmentUri = (string)dataText["ss3"];
                     debugText = debugText + departmentUri + ", ";
