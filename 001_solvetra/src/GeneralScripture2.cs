@@ -436,11 +436,11 @@ namespace solvetra
                 return null;
             } 
         }
-        private async Task<string> _getElementByClass(string id, int index, string attr = "")
+        private async Task<string> _getElementByClass(string className, int index, string attr = "")
         {
             try
             {
-                var result = await _webView.ExecuteScriptAsync("document.getElementsByClassName('" + id + "')["+ index + "]" + attr);
+                var result = await _webView.ExecuteScriptAsync("document.getElementsByClassName('" + className + "')["+ index + "]" + attr);
                 return Unescape(result);
             }
             catch (Exception)
