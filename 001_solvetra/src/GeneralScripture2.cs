@@ -636,13 +636,12 @@ namespace solvetra
                         attachements = attachements + ", ";
                     }
 
-                    int i = currentAttachmentNumber;
                     System.IO.FileInfo fileInfo = new System.IO.FileInfo(filePath);
                     long fileSize = fileInfo.Length;
                     var fileName = fileInfo.Name;
 
-                    attachementsToScripture = attachementsToScripture + "{\"ZalacznikiDoPismaPlik_id_" + i + "\":\"" + fileName + "\",\"ZalacznikiDoPismaOpis_id_" + i + "\":\"\"}";
-                    attachements = attachements + "{\"rodzajZalacznika\":\"rodzajZalacznika\",\"format\":\"format\",\"kodowanie\":\"URI\",\"nazwaPliku\":\"" + fileName + "\",\"DaneZalacznika\":\"/nforms/api/PismoOgolneDoPodmiotuPublicznego/4.0.32/attachments/file/ZalacznikiDoPismaPlik_id_" + i + "\",\"OpisZalacznika\":\"\",\"id\":\"ZalacznikiDoPismaPlik_id_" + i + "\",\"RozmiarZalacznika\":" + fileSize + "}";
+                    attachementsToScripture = attachementsToScripture + "{\"ZalacznikiDoPismaPlik_id_" + currentAttachmentNumber + "\":\"" + fileName + "\",\"ZalacznikiDoPismaOpis_id_" + currentAttachmentNumber + "\":\"\"}";
+                    attachements = attachements + "{\"rodzajZalacznika\":\"rodzajZalacznika\",\"format\":\"format\",\"kodowanie\":\"URI\",\"nazwaPliku\":\"" + fileName + "\",\"DaneZalacznika\":\"/nforms/api/PismoOgolneDoPodmiotuPublicznego/4.0.32/attachments/file/ZalacznikiDoPismaPlik_id_" + currentAttachmentNumber + "\",\"OpisZalacznika\":\"\",\"id\":\"ZalacznikiDoPismaPlik_id_" + currentAttachmentNumber + "\",\"RozmiarZalacznika\":" + fileSize + "}";
 
                     bool uploadResult = await generalFunctionsObj.HttpUploadFile(request, filePath, "upfile", "application/octet-stream");
 
