@@ -121,7 +121,7 @@ namespace solvetra
                 string idButtonSign = "tp_signing_form:confirm-tp-signing-popup1";
                 string idButtonSignConfirm = "confirm_tp_signing_in_external_system_overlay_form:confirmInExternalSystemBtn";
                 bool buttonSignExist = await webViewTools.elementByIdExist(idButtonSign);
-                bool existuttonSignConfirm = await webViewTools.elementByIdExist(idButtonSignConfirm);
+                bool buttonSignConfirmExist = await webViewTools.elementByIdExist(idButtonSignConfirm);
                 bool confirmSms = await webViewTools.elementByIdExist("confirm-tp-signing-popup-overlay");
                 bool errorMessage = await (webViewTools.elementExist("#globalMessages .message"));
 
@@ -134,7 +134,7 @@ namespace solvetra
                     _confirmSignFile = true;
                     await webView.ExecuteScriptAsync("document.getElementById('" + idButtonSign + "').click()");
                 }
-                else if (existuttonSignConfirm && _confirmSignFile && !_startSignFile)
+                else if (buttonSignConfirmExist && _confirmSignFile && !_startSignFile)
                 {
                     _startSignFile = true;
                     await webView.ExecuteScriptAsync("document.getElementById('" + idButtonSignConfirm + "').click()");
