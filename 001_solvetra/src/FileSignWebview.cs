@@ -123,7 +123,7 @@ namespace solvetra
                 bool buttonSignExist = await webViewTools.elementByIdExist(idButtonSign);
                 bool buttonSignConfirmExist = await webViewTools.elementByIdExist(idButtonSignConfirm);
                 bool confirmSms = await webViewTools.elementByIdExist("confirm-tp-signing-popup-overlay");
-                bool errorMessage = await (webViewTools.elementExist("#globalMessages .message"));
+                bool errorMessage = await webViewTools.elementExist("#globalMessages .message");
 
                 if (confirmSms || errorMessage)
                 {
