@@ -67,34 +67,34 @@ namespace solvetra.WelteTix
                     http_wr.CookieContainer = new CookieContainer();
             
                 string cookieString = "";
-                foreach (var coockie in cookies)
+                foreach (var cookie in cookies)
                 {
-                    int i = coockie.Name.IndexOf("~");
+                    int i = cookie.Name.IndexOf("~");
                 
                     if(cookieString != "")
                     {
                         cookieString += "; ";
                     }
-                    cookieString += coockie.Name + "="+ coockie.Value;
-                    var cc = new Cookie(coockie.Name, coockie.Value, coockie.Path, coockie.Domain);
-                    cc.Expires = coockie.Expires;
-                    cc.HttpOnly = coockie.IsHttpOnly;
-                    cc.Secure = coockie.IsSecure;
+                    cookieString += cookie.Name + "="+ cookie.Value;
+                    var cc = new Cookie(cookie.Name, cookie.Value, cookie.Path, cookie.Domain);
+                    cc.Expires = cookie.Expires;
+                    cc.HttpOnly = cookie.IsHttpOnly;
+                    cc.Secure = cookie.IsSecure;
                     http_wr.CookieContainer.Add(cc);
 
-                    if(coockie.Name == "XSRF-TOKEN")
+                    if(cookie.Name == "XSRF-TOKEN")
                     {
-                        http_wr.Headers.Add("X-XSRF-TOKEN", coockie.Value);
+                        http_wr.Headers.Add("X-XSRF-TOKEN", cookie.Value);
                     }
 
-                    if (coockie.Name == "CSRF-TOKEN")
+                    if (cookie.Name == "CSRF-TOKEN")
                     {
-                        http_wr.Headers.Add("X-CSRF-TOKEN", coockie.Value);
+                        http_wr.Headers.Add("X-CSRF-TOKEN", cookie.Value);
                     }
 
-                    if (coockie.Name == "TabID")
+                    if (cookie.Name == "TabID")
                     {
-                        http_wr.Headers.Add(coockie.Name, coockie.Value);
+                        http_wr.Headers.Add(cookie.Name, cookie.Value);
                     }
                 }
             }
