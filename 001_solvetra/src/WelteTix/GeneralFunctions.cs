@@ -69,8 +69,6 @@ namespace solvetra.WelteTix
                 string cookieString = "";
                 foreach (var cookie in cookies)
                 {
-                    int i = cookie.Name.IndexOf("~");
-                
                     if(cookieString != "")
                     {
                         cookieString += "; ";
@@ -115,7 +113,6 @@ namespace solvetra.WelteTix
         {
             string boundary = "---------------------------" + DateTime.Now.Ticks.ToString("x");
             byte[] boundarybytes = System.Text.Encoding.ASCII.GetBytes("\r\n--" + boundary + "\r\n");
-            byte[] trailer = System.Text.Encoding.ASCII.GetBytes("--" + boundary + "\r\n");
 
             wr.ContentType = "multipart/form-data; boundary=" + boundary;
             wr.Method = "POST";
