@@ -113,8 +113,8 @@ namespace solvetra.classes.WelteTix
             {
                 tryCount++;
                 await Task.Delay(delay);
-                String result = "document.querySelector('body').innerText.indexOf('" + text + "') > -1";
-                if (Boolean.TryParse(await webView.ExecuteScriptAsync(result), out bool info))
+                String script = "document.querySelector('body').innerText.indexOf('" + text + "') > -1";
+                if (Boolean.TryParse(await webView.ExecuteScriptAsync(script), out bool info))
                 {
                     success = info;
                 }
