@@ -86,7 +86,7 @@ namespace solvetra.WebActivity
         public static Form ShowFinalResultMessage(string title, string information, string result)
         {
            
-            System.Windows.Forms.Label title2 = new System.Windows.Forms.Label
+            System.Windows.Forms.Label informationLabel = new System.Windows.Forms.Label
             {
                 Height = 20,
                 Width = 460,
@@ -103,7 +103,7 @@ namespace solvetra.WebActivity
                 Width = 460,
                 Height = 320,
                 BackColor = ColorTranslator.FromHtml("#FFFFFF"),
-                Controls = { title2},
+                Controls = { informationLabel},
                 Icon = Resource1.solvetra
             };
 
