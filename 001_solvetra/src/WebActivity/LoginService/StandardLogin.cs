@@ -16,9 +16,9 @@ namespace solvetra.WebActivity.LoginService
         private bool _publicityReminderClick = false;
         private WebviewProgressForm _webviewProgressForm;
 
-        public StandardLogin(WebviewProgressForm webviewProgressForm2, IParser ParamsParser)
+        public StandardLogin(WebviewProgressForm webviewProgressForm, IParser ParamsParser)
         {
-            _webviewProgressForm = webviewProgressForm2;
+            _webviewProgressForm = webviewProgressForm;
             _parser = ParamsParser;
             _mObywatelAuth = !String.IsNullOrEmpty(_parser.epuapLogin) && !String.IsNullOrEmpty(_parser.epuapPass);
         }
