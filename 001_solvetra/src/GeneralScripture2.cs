@@ -273,7 +273,7 @@ namespace solvetra
                     for (int i = 0; i < 10; i++)
                     {
                         string name = await _getElementById("threadsForm:threadsDataTable:" + i + ":linkSubjectThread", ".innerText");
-                        if (name == _paramsParser.sgnatureTitle + ".xml")
+                        if (name == _paramsParser.signatureTitle + ".xml")
                         {
                             _clickElementById("threadsForm:threadsDataTable:" + i + ":linkSubjectThread");
                             string url = await _getElementById("threadsForm:threadsDataTable:" + i + ":threadDocumentsDataTable:" + i + ":linkSubject1", ".href", 10000);
@@ -654,8 +654,8 @@ namespace solvetra
 
             sendData = sendData.Replace("[ZalacznikiDoPisma]", attachementsToScripture);
             sendData = sendData.Replace("[Zalaczniki]", attachements);
-            sendData = sendData.Replace("[TytulPisma]", T(_paramsParser.sgnatureTitle));
-            sendData = sendData.Replace("[TrescPisma]", T(_paramsParser.sgnatureDescription));
+            sendData = sendData.Replace("[TytulPisma]", T(_paramsParser.signatureTitle));
+            sendData = sendData.Replace("[TrescPisma]", T(_paramsParser.signatureDescription));
             sendData = sendData.Replace("[RodzajPisma]", T(_paramsParser.signatureKind));
             sendData = sendData.Replace("[NazwaInnegoRodzajuPisma]",T(_paramsParser.signatureKindOther));
 

@@ -11,8 +11,8 @@ namespace solvetra.ParamsParser
         public string departmentName { get; protected set; } = "";
         public string signatureKind { get; protected set; } = "";
         public string signatureKindOther { get; protected set; } = "";
-        public string sgnatureTitle { get; protected set; } = "";
-        public string sgnatureDescription { get; protected set; } = "";
+        public string signatureTitle { get; protected set; } = "";
+        public string signatureDescription { get; protected set; } = "";
         public string attachmentsPath { get; protected set; } = "";
 
         override public void parse(string[] args)
@@ -57,12 +57,12 @@ namespace solvetra.ParamsParser
                 currentArgIndex++;
                 if (args[currentArgIndex] != "")
                 {
-                    this.sgnatureTitle = fromBase64(args[currentArgIndex]);
+                    this.signatureTitle = fromBase64(args[currentArgIndex]);
                 }
                 currentArgIndex++;
                 if (args[currentArgIndex] != "")
                 {
-                    this.sgnatureDescription = fromBase64(args[currentArgIndex]);
+                    this.signatureDescription = fromBase64(args[currentArgIndex]);
                 }
                 currentArgIndex++;
                 if (args[currentArgIndex] != "")
