@@ -23,7 +23,6 @@ namespace solvetra.classes.WelteTix
             proc.StartInfo.StandardErrorEncoding = System.Text.Encoding.UTF8;
             string error = "";
             TaskCompletionSource<ExternalProcessResponse> tcs = new TaskCompletionSource<ExternalProcessResponse>();
-            proc.EnableRaisingEvents = true;
             proc.ErrorDataReceived += (s, e) =>
             {
                 error += e.Data;
