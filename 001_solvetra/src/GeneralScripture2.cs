@@ -566,29 +566,29 @@ namespace solvetra
             try
             {
                 dynamic departments = JsonConvert.DeserializeObject(response);
-                dynamic dataText;
+                dynamic department;
                 string departmentText;
                 string departmentUri;
                 do
                 {
-                    dataText = departments["items"][departmentIndex];
+                    department = departments["items"][departmentIndex];
                     departmentIndex++;
-                    departmentText = (string)dataText["text"];
-                    departmentUri = (string)dataText["ss3"];
+                    departmentText = (string)department["text"];
+                    departmentUri = (string)department["ss3"];
                     debugText = debugText + departmentUri + ", ";
                 } while (departmentText == null || departmentUri == null || departmentUri != _paramsParser.departmentUri);
 
-                sendData = sendData.Replace("[Id]", (string)dataText["id"]);
+                sendData = sendData.Replace("[Id]", (string)department["id"]);
                 sendData = sendData.Replace("[NazwaInstytucji]", T(departmentText));
-                sendData = sendData.Replace("[KodPocztowy]", T((string)dataText["ss11"]));
-                sendData = sendData.Replace("[Poczta]", T((string)dataText["ss12"]));
-                sendData = sendData.Replace("[Miejscowosc]", T((string)dataText["ss0"]));
-                sendData = sendData.Replace("[Ulica]", T((string)dataText["ss8"]));
-                sendData = sendData.Replace("[Budynek]", T((string)dataText["ss9"]));
-                sendData = sendData.Replace("[Lokal]", T((string)dataText["ss10"]));
-                sendData = sendData.Replace("[Wojewodztwo]", T((string)dataText["ss1"]));
-                sendData = sendData.Replace("[Powiat]", T((string)dataText["ss2"]));
-                sendData = sendData.Replace("[Gmina]", T((string)dataText["ss4"]));
+                sendData = sendData.Replace("[KodPocztowy]", T((string)department["ss11"]));
+                sendData = sendData.Replace("[Poczta]", T((string)department["ss12"]));
+                sendData = sendData.Replace("[Miejscowosc]", T((string)department["ss0"]));
+                sendData = sendData.Replace("[Ulica]", T((string)department["ss8"]));
+                sendData = sendData.Replace("[Budynek]", T((string)department["ss9"]));
+                sendData = sendData.Replace("[Lokal]", T((string)department["ss10"]));
+                sendData = sendData.Replace("[Wojewodztwo]", T((string)department["ss1"]));
+                sendData = sendData.Replace("[Powiat]", T((string)department["ss2"]));
+                sendData = sendData.Replace("[Gmina]", T((string)department["ss4"]));
                 sendData = sendData.Replace("[Kraj]", "");
             }
             catch (Exception)
