@@ -178,10 +178,10 @@ namespace solvetra
                     null,
                     webView2,
                     null);
-                GetSignedFileUrlResponse obj = JsonConvert.DeserializeObject<GetSignedFileUrlResponse>(result);
-                if (!string.IsNullOrEmpty(obj.random))
+                GetSignedFileUrlResponse signedFileUrlResponse = JsonConvert.DeserializeObject<GetSignedFileUrlResponse>(result);
+                if (!string.IsNullOrEmpty(signedFileUrlResponse.random))
                 {
-                    return obj.random;
+                    return signedFileUrlResponse.random;
                 }
             }
             catch (Exception ex)
@@ -242,8 +242,8 @@ namespace solvetra
                 {
                     var response = await client.SendAsync(httpRequest);
                     var resultJson = await response.Content.ReadAsStringAsync();
-                    var obj = JsonConvert.DeserializeObject<UploadFileResponse>(resultJson);
-                    if (obj.status == "OK")
+                    var uploadResponse = JsonConvert.DeserializeObject<UploadFileResponse>(resultJson);
+                    if (uploadResponse.status == "OK")
                     {
                         return true;
                     }
