@@ -219,7 +219,6 @@ where
                         }
 
                         List<K24Contractor.K24ContractorAccount> accounts = new List<K24Contractor.K24ContractorAccount>();
-                        var temp = queryResult["account_account"].GetType();
                         if(!(queryResult["account_account"] is DBNull) && queryResult["account_account"].ToString() != "" )
                         {
                             accounts = new List<K24Contractor.K24ContractorAccount>
