@@ -87,21 +87,21 @@ namespace telviRio.integrator.wapro
         {
             XmlDocument configDocument = openConfigFile();
             XmlNode configNode = configDocument.SelectSingleNode("/config/auth/waprodb");
-            XmlNodeList xn = configDocument.SelectNodes("//client");           
+            XmlNodeList clientNodes = configDocument.SelectNodes("//client");           
 
-            if(xn == null)
+            if(clientNodes == null)
             {
                 throw new Exception("Nie znaleziono żadnego węzła z klientami w pliku konfiguracyjnym wapro");
             }
 
-            foreach (XmlNode childrenNode in xn)
+            foreach (XmlNode clientNode in clientNodes)
             {
-                XmlNode profileNode = childrenNode.SelectSingleNode("profile-id");
+                XmlNode profileNode = clientNode.SelectSingleNode("profile-id");
 
                 if (profileNode != null && profileNode.InnerText == profileId)
                 {                    
-                    XmlNode externalIdNode = childrenNode.SelectSingleNode("wapro-id");
-                    XmlNode tokenNode = childrenNode.SelectSingleNode("calvitro-api-token");
+                    XmlNode externalIdNode = clientNode.SelectSingleNode("wapro-id");
+                    XmlNode tokenNode = clientNode.SelectSingleNode("calvitro-api-token");
 
                     var clientDataDictionary = new Dictionary<string, string>();
 
