@@ -152,7 +152,7 @@ namespace telviRio.integrator.wapro
                 saveExchangeFileToWorkingDir(serializedDictionary, "import", profileId);
                 ImpExpLogWriter.LogWrite("Plik wymiany został zapisany poprawnie");
                 var serviceReq = new service.wapro.WaproK24Service(calviTroServerService.invoiceUrl, clientDataDictionary["pat"], profileId);
-                string responseString = serviceReq.SendWaproDataToK24(dataDictionary);
+                serviceReq.SendWaproDataToK24(dataDictionary);
                 ImpExpLogWriter.LogWrite("Operacja importu danych dla klienta " + profileId + " zakończona sukcesem. Data: " + DateTime.Now.ToString());
                 return true;
             }
