@@ -160,9 +160,9 @@ namespace telviRio
             calvitroApiNode.AppendChild(urlNode);
 
             // Tworzenie elementu <{erpName}db> z połączeniem do bazy, z którą połączył się kreator (Optima z pliku CSV nie łączy się z żadną)
-            XmlElement optimaDbNode = doc.CreateElement(erpName + "db");
-            optimaDbNode.InnerText = getConnectionString() ?? "Server=X; Integrated Security=True; Database=CDN_KNF_Konfiguracja";
-            authNode.AppendChild(optimaDbNode);
+            XmlElement erpDbNode = doc.CreateElement(erpName + "db");
+            erpDbNode.InnerText = getConnectionString() ?? "Server=X; Integrated Security=True; Database=CDN_KNF_Konfiguracja";
+            authNode.AppendChild(erpDbNode);
 
             // Tworzenie elementu <clients>
             XmlElement clientsNode = doc.CreateElement("clients");
