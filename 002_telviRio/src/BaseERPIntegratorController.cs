@@ -21,9 +21,7 @@ namespace telviRio
 
 
 
-        #region tmp
         internal abstract string getConnectionString();
-        #endregion
 
         public List<K24Person> k24Clients;
         public List<K24Person> erpCompanies;
