@@ -6,8 +6,6 @@ namespace telviRio
 {
     public class OptimaIntegratorController : BaseERPIntegratorController
     {
-        protected List<K24Person> matchedList;
-
         internal CdnOptima optima { get; set; }
         internal Dictionary<string, DbConfig> optimaDatabaseDict { get; set; }
         internal DbConfig configDatabase { get; set; }
