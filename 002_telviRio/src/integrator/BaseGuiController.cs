@@ -91,11 +91,11 @@ namespace telviRio.integrator
         }
         public void StartCommon(Action<Dictionary<string, string>> serverFormDisplayFunc)
         {
-            Dictionary<string, string> startupArgs = setUp();
+            Dictionary<string, string> connParams = setUp();
 
             IntegratorLogWriter.LogWrite("Dane serwera DB zdefiniowane poprawnie");
             IntegratorLogWriter.LogWrite("Uruchamiam widok połączenia z bazą");
-            serverFormDisplayFunc(startupArgs);
+            serverFormDisplayFunc(connParams);
 
             // dbConnected is read only after the form function returns, and ShowServerDataForm
             // clears it at the start of every attempt.
