@@ -50,17 +50,15 @@ namespace telviRio
 		{
 			profilesDataList = new List<ProfileRecord>();
 
-			ProfileRecord data1 = resultProfile;
-
-			profilesDataList.Add( data1 );
+			profilesDataList.Add( resultProfile );
 			ImportData importData = new ImportData();
 			importData.Profiles = profilesDataList;
 			importData.Operators = null;
 
-			StringWriter sww = new StringWriter( new StringBuilder() );
-			XmlSerializer xsww = new XmlSerializer( importData.GetType() );
-			XmlSerializerNamespaces nss = new XmlSerializerNamespaces();
-			xsww.Serialize( sww, importData, nss );
+			StringWriter stringWriter = new StringWriter( new StringBuilder() );
+			XmlSerializer serializer = new XmlSerializer( importData.GetType() );
+			XmlSerializerNamespaces ns = new XmlSerializerNamespaces();
+			serializer.Serialize( stringWriter, importData, ns );
 
 			// zapis pliku do laczenia 
 
@@ -70,7 +68,7 @@ namespace telviRio
 			}
 
 			StreamWriter fileToCreate = new StreamWriter( filePath, false, Encoding.Unicode );
-			fileToCreate.WriteLine( sww.ToString() );
+			fileToCreate.WriteLine( stringWriter.ToString() );
 			fileToCreate.Flush();
 			fileToCreate.Close();
 
