@@ -64,7 +64,7 @@ namespace telviRio
 
 			if ( File.Exists( filePath ) )
 			{
-				File.Delete( filePath ); ;
+				File.Delete( filePath );
 			}
 
 			StreamWriter fileToCreate = new StreamWriter( filePath, false, Encoding.Unicode );
@@ -77,7 +77,6 @@ namespace telviRio
 
 		public void CreateFormsXML()
 		{
-			List<string> lstTitles = new List<string>();
 			List<System.Array> lstXMLForms = new List<System.Array>();
 
 			using ( OleDbDataAdapter da = new OleDbDataAdapter( "select * from " + frmName, conn ) )
@@ -88,19 +87,19 @@ namespace telviRio
 
 				foreach ( DataColumn c in Dt.Columns )
 				{
-					var coloumnName = c.ColumnName.ToString();
+					var columnName = c.ColumnName;
 
-					if ( coloumnName == "opis" )
+					if ( columnName == "opis" )
 					{
 						formsTitleIndex = i;
 					}
 
-					if ( coloumnName == "formmf" )
+					if ( columnName == "formmf" )
 					{
 						formsXMLIndex = i;
 					}
 
-					if ( coloumnName == "refid" )
+					if ( columnName == "refid" )
 					{
 						refIndex = i;
 					}
@@ -131,7 +130,6 @@ namespace telviRio
 		public void CreateAktowkaXML()
 		{
 
-			List<string> lstTitles = new List<string>();
 			List<System.Array> lstXMLFormsinformacja_o_podmiocie = new List<System.Array>();
 
 
@@ -144,7 +142,7 @@ namespace telviRio
 				int jKolumna = 0;
 				foreach ( DataColumn c in Dt.Columns )
 				{
-					if ( c.ColumnName.ToString() == "info" )
+					if ( c.ColumnName == "info" )
 					{
 						aktowkaInfoIndex = jKolumna;
 					}
@@ -227,8 +225,8 @@ namespace telviRio
 			var xml = new XmlDocument();
 			xml.XmlResolver = null;
 
-			String dockument = data.GetValue( aktowkaInfoIndex ).ToString();
-			xml.LoadXml( dockument );
+			String document = data.GetValue( aktowkaInfoIndex ).ToString();
+			xml.LoadXml( document );
 
 			temp.pierwszeImie = getXMLTagName( xml, "IMIE" );
 			temp.NIP = getXMLTagName( xml, "NIP" );
