@@ -40,7 +40,7 @@ namespace telviRio
             config.ServerName = String.Format("C:\\PIT Format {0}", now.Year - 1);
             // DatabaseName starts with a backslash because getConnectionString appends it directly
             // to ServerName, so ServerName must not end with one.
-            config.DatabaseName = String.Format("\\Dane.mdb");
+            config.DatabaseName = "\\Dane.mdb";
             return config;
         }
 
@@ -51,7 +51,7 @@ namespace telviRio
         {
             DbConfig databaseConfig = new DbConfig();
             databaseConfig.ServerName = serverName;
-            databaseConfig.DatabaseName = String.Format("\\Dane.mdb");
+            databaseConfig.DatabaseName = "\\Dane.mdb";
             databaseConfig.Authorization = "NT=1";
             return databaseConfig;
         }
@@ -430,8 +430,8 @@ namespace telviRio
         {
             profilesDataList = new List<ProfileRecord>();
 
-            ProfileRecord profile1 = ReadDatabaseData(databaseConfig);
-            profilesDataList.Add(profile1);
+            ProfileRecord profile = ReadDatabaseData(databaseConfig);
+            profilesDataList.Add(profile);
          
 
             ImportData data = new ImportData
