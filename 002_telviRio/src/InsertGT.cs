@@ -27,7 +27,6 @@ namespace telviRio
 
             if (key.OpenSubKey(@"Software\InsERT\InsERT GT\dbman\1.0\LastUsed") != null)
             {
-                config = new DbConfig();
                 config.ServerName = Environment.MachineName + "\\INSERTGT";
                 config.Authorization = "NT=1";
                 config.Login = "sa";
@@ -35,7 +34,6 @@ namespace telviRio
             }
             else
             {
-                config = new DbConfig();
                 config.ServerName = "";
                 config.Authorization = "";
                 config.Login = "";
@@ -58,8 +56,6 @@ namespace telviRio
             SqlDataAdapter da = new SqlDataAdapter("SELECT name  FROM master.sys.databases  WHERE(CAST(case when name in ('master', 'model', 'msdb', 'tempdb') then 1 else is_distributor end AS bit) = 0)", sqlcon);
             DataSet ds = new DataSet();
             da.Fill(ds, "Collection");
-
-            insertDatabaseDict = new Dictionary<string, DbConfig>();
 
             foreach (DataRow dr in ds.Tables["Collection"].Rows)
             {
