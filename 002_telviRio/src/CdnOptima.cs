@@ -69,7 +69,6 @@ namespace telviRio
                 // IndexOutOfRangeException.
                 string[] tmpArray = ConnectionString.Substring(4).Split(',');
 
-                config = new DbConfig();
                 config.DatabaseName = tmpArray[0];
                 config.ServerName = tmpArray[1];
                 // The registry value carries no login, so Windows authentication is assumed.
@@ -77,7 +76,6 @@ namespace telviRio
             }
             else
             {
-                config = new DbConfig();
                 // An empty ServerName is the marker TestConnectionStringAndWriteConfigFileInternal
                 // checks to skip the connection attempt. DatabaseName is left null.
                 config.ServerName = "";
