@@ -573,12 +573,12 @@ namespace telviRio
                         bool khOsoba = false;
                         bool.TryParse(dr4["kh_Osoba"].ToString(), out khOsoba);
 
-                        int czyFirma2 = 1;
+                        int czyFirma = 1;
                         if (khOsoba)
-                            czyFirma2 = 2;
+                            czyFirma = 2;
 
 
-                        personCompany.czyFirma = czyFirma2.ToString();
+                        personCompany.czyFirma = czyFirma.ToString();
                         personCompany.czyPESEL = personCompany.czyFirma;
                         personCompany.pierwszeImie = personCompany.czyFirma == "2" ? dr4["kh_Imie"].ToString() : "";
                         personCompany.NIP = dr4["adr_NIP"].ToString();
