@@ -270,7 +270,7 @@ namespace telviRio
                         // not just that field.
                         Log.LogMsg("Błąd podczas parsowania zapytania SELECT * FROM CDN.Kontrahenci" + ex.TargetSite?.ToString() + " " + ex.Message + " " + ex.StackTrace);
                         Log.LogMsg("Error cause object: " + dumperOutput.ToString());
-                    };
+                    }
                 }
             }
 
@@ -321,7 +321,7 @@ namespace telviRio
                         catch { }
                         Log.LogMsg(ex.TargetSite?.ToString() + " " + ex.Message + " " + ex.StackTrace);
                         Log.LogMsg("Error cause object: " + dumperOutput.ToString());
-                    };
+                    }
                 }
             }
 
@@ -424,7 +424,7 @@ namespace telviRio
                         catch { }
                         Log.LogMsg(ex.TargetSite?.ToString() + " " + ex.Message + " " + ex.StackTrace);
                         Log.LogMsg("Error cause object: " + dumperOutput.ToString());
-                    };
+                    }
                 }
             }
 
@@ -492,12 +492,11 @@ namespace telviRio
             // database.
             var operatorList = GetOperators(ConfigDatabase);
             // UnattachedPersonCompanyRecords is not set here and stays null.
-            var retData = new ImportData
+            return new ImportData
             {
                 Profiles = profilesDataList,
                 Operators = operatorList
             };
-            return retData;
         }
 
         /// <summary>
