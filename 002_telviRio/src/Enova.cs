@@ -97,7 +97,7 @@ namespace telviRio
             
 		    ProfilesData.title  = dbConf.Nazwa;			
 
-            string[] tytUbezpLines, wojUbezpLines;
+            string[] tytUbezpLines, wojLines;
             string typUbezpFile = AppDomain.CurrentDomain.BaseDirectory + "TytUbezp.dat";
             string wojFile = AppDomain.CurrentDomain.BaseDirectory + "Woj.dat";
             if (File.Exists(typUbezpFile))
@@ -108,11 +108,11 @@ namespace telviRio
                 tytUbezpLines = File.ReadAllLines(typUbezpFile);
             }
 		    if (File.Exists(wojFile))
-                wojUbezpLines = File.ReadAllLines(wojFile);
+                wojLines = File.ReadAllLines(wojFile);
             else
             {
                 File.Copy(@"..\..\signxml\signxml\Resources\Woj.dat",wojFile);
-                wojUbezpLines = File.ReadAllLines(wojFile);
+                wojLines = File.ReadAllLines(wojFile);
             }
 						
 			
@@ -202,7 +202,7 @@ namespace telviRio
                                     {
                                         int wojewodztwo_id = 0;
                                         int.TryParse(pcRec.Wojewodztwo, out wojewodztwo_id);
-                                        pcRec.Wojewodztwo = wojUbezpLines[wojewodztwo_id - 1];
+                                        pcRec.Wojewodztwo = wojLines[wojewodztwo_id - 1];
                                     }
                                     pcRec.KodKraju = perDr["zam_kraj"].ToString();
                                     if (pcRec.KodKraju == "" && pcRec.Miejscowosc != "")
@@ -227,7 +227,7 @@ namespace telviRio
                                     {
                                         int wojewodztwo_id = 0;
                                         int.TryParse(pcRec.WojewodztwoZameldowanie, out wojewodztwo_id);
-                                        pcRec.WojewodztwoZameldowanie = wojUbezpLines[wojewodztwo_id - 1];
+                                        pcRec.WojewodztwoZameldowanie = wojLines[wojewodztwo_id - 1];
                                     }
                                     pcRec.krajZameldowanie = perDr["zameld_Kraj"].ToString();
                                     if (pcRec.krajZameldowanie == "" && pcRec.MiejscowoscZameldowanie != "")
@@ -252,7 +252,7 @@ namespace telviRio
                                     {
                                         int wojewodztwo_id = 0;
                                         int.TryParse(pcRec.WojewodztwoKor, out wojewodztwo_id);
-                                        pcRec.WojewodztwoKor = wojUbezpLines[wojewodztwo_id - 1];
+                                        pcRec.WojewodztwoKor = wojLines[wojewodztwo_id - 1];
                                     }
                                     pcRec.KrajKor = perDr["kor_Kraj"].ToString();
                                     if (pcRec.KrajKor == "" && pcRec.MiejscowoscKor != "")
@@ -344,7 +344,7 @@ namespace telviRio
         		        {
         		        	int wojewodztwo_id = 0;
                 			int.TryParse(pcRec.Wojewodztwo, out wojewodztwo_id);
-                			pcRec.Wojewodztwo = wojUbezpLines[wojewodztwo_id - 1];
+                			pcRec.Wojewodztwo = wojLines[wojewodztwo_id - 1];
                 		}
 		                pcRec.KodKraju = knDr["adr_kraj"].ToString();
         		        if (pcRec.KodKraju == "" && pcRec.Miejscowosc != "")
@@ -400,7 +400,7 @@ namespace telviRio
         		        {
         		        	int wojewodztwo_id = 0;
                 			int.TryParse(pcRec.WojewodztwoKor, out wojewodztwo_id);
-                			pcRec.WojewodztwoKor = wojUbezpLines[wojewodztwo_id - 1];
+                			pcRec.WojewodztwoKor = wojLines[wojewodztwo_id - 1];
                 		}
 		                pcRec.KrajKor = knDr["kor_kraj"].ToString();
         		        if (pcRec.KrajKor == "" && pcRec.MiejscowoscKor != "")
@@ -568,16 +568,16 @@ namespace telviRio
 		{
 			
 			Dictionary<string, DbConfig>  enovaDatabaseConfigDict = new Dictionary <string, DbConfig> ();
-			DbConfig optimaDatabaseConfig = createDatabaseConfig (serverName, databaseName);
-			enovaDatabaseConfigDict [databaseName] = optimaDatabaseConfig;
+			DbConfig enovaDatabaseConfig = createDatabaseConfig (serverName, databaseName);
+			enovaDatabaseConfigDict [databaseName] = enovaDatabaseConfig;
 			return enovaDatabaseConfigDict;
 		}
 		
 		public Dictionary<string, DbConfig> getSimpleDataDict (string serverName, string databaseName, string login, string password)
 		{
 			Dictionary<string, DbConfig>  enovaDatabaseConfigDict = new Dictionary <string, DbConfig> ();
-			DbConfig optimaDatabaseConfig = createDatabaseConfig (serverName, databaseName, login, password);
-			enovaDatabaseConfigDict [databaseName] = optimaDatabaseConfig;
+			DbConfig enovaDatabaseConfig = createDatabaseConfig (serverName, databaseName, login, password);
+			enovaDatabaseConfigDict [databaseName] = enovaDatabaseConfig;
 			return enovaDatabaseConfigDict;
 		}
 		
