@@ -23,14 +23,14 @@ namespace telviRio
         {
             try
             {
-                string vResult = Registry.GetValue("HKEY_CURRENT_USER\\Software\\Microsoft\\Windows\\CurrentVersion\\Explorer\\User Shell Folders", "AppData", null) as string;
-                if (vResult != null)
+                string appDataPath = Registry.GetValue("HKEY_CURRENT_USER\\Software\\Microsoft\\Windows\\CurrentVersion\\Explorer\\User Shell Folders", "AppData", null) as string;
+                if (appDataPath != null)
                 {
-                    if (Directory.Exists(vResult + "\\GofinDruki"))
+                    if (Directory.Exists(appDataPath + "\\GofinDruki"))
                     {
-                        if (File.Exists(vResult + "\\GofinDruki\\BazaKontrahenci.sqlite"))
+                        if (File.Exists(appDataPath + "\\GofinDruki\\BazaKontrahenci.sqlite"))
                         {
-                            DatabasePath = vResult + "\\GofinDruki\\BazaKontrahenci.sqlite";
+                            DatabasePath = appDataPath + "\\GofinDruki\\BazaKontrahenci.sqlite";
                         }
                     }
                 }
@@ -293,7 +293,6 @@ namespace telviRio
             {
                 DatabasePath = fileSource;
             }
-            DatabasePath.Substring(0, 2);
             if (DatabasePath.Substring(0, 2) == "\\\\")
             {
                 DatabasePath = "\\\\" + DatabasePath;
@@ -348,7 +347,6 @@ namespace telviRio
 
             OleDbConnection conn = new OleDbConnection(connectionString); //使用 OleDb 建立 EXCEL 的連線。
             OleDbDataAdapter ada = new OleDbDataAdapter(string.Format("select * from [{0}$]", sheetName), conn);
-            DataSet set = new DataSet();
             ada.Fill(dt);
 
             return dt;
