@@ -202,9 +202,7 @@ namespace telviRio
             if(sourcePath != null)
                 DatabasePath = sourcePath;
 
-            String content = "";
-
-            content = "<IpsConfig>\n";
+            String content = "<IpsConfig>\n";
             // IsInstalled depends only on DatabasePath being non-empty. The empty string that
             // ReadRegistry sets for a missing file therefore gives False.
             content += "\t<IsInstalled>" + (!String.IsNullOrEmpty(DatabasePath)).ToString() + "</IsInstalled>\n";
