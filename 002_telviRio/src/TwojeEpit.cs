@@ -46,7 +46,7 @@ namespace telviRio
         public string kwotaAktualnyRokM;
         public string kwotaNadplatyZaplatyM;
         public string imieOjcaM = "";
-        public int pz = 1;
+        public int pz = PODPIS_KWOTA;
         public bool browserInfo = false;
 
         System.Windows.Forms.Timer aTimer;
@@ -246,7 +246,7 @@ namespace telviRio
             }
             else
             {
-                if (pz == 1)
+                if (pz == PODPIS_KWOTA)
                 {
                     aTimer.Interval = 60000;
                 }
@@ -261,7 +261,7 @@ namespace telviRio
                 browser.Navigate("https://epit.podatki.gov.pl");
             } else
             {
-                if (NIPPESELM != null && pz == 1)
+                if (NIPPESELM != null && pz == PODPIS_KWOTA)
                 {
                     aTimer.Interval = networkStream != null ? 60000 : 90000;
                 }
@@ -377,13 +377,13 @@ namespace telviRio
             {
                 switch (pz)
                 {
-                    case 1:
+                    case PODPIS_KWOTA:
                         browser.Document.GetElementById("tax-data-login-method").InvokeMember("click");
                         break;
-                    case 2:
+                    case PODPIS_PZ:
                         browser.Document.GetElementById("external-login-method").InvokeMember("click");
                         break;
-                    case 3:
+                    case PODPIS_EOBYWATEL:
                         browser.Document.GetElementById("register-method").InvokeMember("click");
                         break;
                 }
@@ -580,7 +580,7 @@ namespace telviRio
                 userConsentTimer.Start();
             }
 
-            if (pz == 1 && watchDogTimer == null && e.Url.AbsoluteUri == "https://epit.podatki.gov.pl/account/wsfed-signin")
+            if (pz == PODPIS_KWOTA && watchDogTimer == null && e.Url.AbsoluteUri == "https://epit.podatki.gov.pl/account/wsfed-signin")
             {
                 watchDogTimer = new System.Windows.Forms.Timer();
                 watchDogTimer.Interval = 3000; // in miliseconds
@@ -716,7 +716,7 @@ namespace telviRio
 
         public void onLogInCompleted(object sender=null, WebBrowserDocumentCompletedEventArgs e=null)
         {
-            if (pz == 1)
+            if (pz == PODPIS_KWOTA)
             {
                 tryLogInTimer.Stop();
                 userConsentTimer.Stop();
@@ -968,7 +968,7 @@ namespace telviRio
             this.Controls.Add(browser);
 
             
-            if (pz == 1)
+            if (pz == PODPIS_KWOTA)
             {
                 aTimer = new System.Windows.Forms.Timer();
                 aTimer.Tick += new EventHandler(aTimer_Tick);
