@@ -302,10 +302,10 @@ namespace telviRio
                     HtmlElementCollection inputs = browser.Document.GetElementsByTagName("BUTTON");
                     for (int i = 0; i < inputs.Count; ++i)
                     {
-                        var doc = inputs[i];
-                        if (doc.InnerText != null && doc.InnerText.Trim().Contains("Złóż korektę PIT"))
+                        var button = inputs[i];
+                        if (button.InnerText != null && button.InnerText.Trim().Contains("Złóż korektę PIT"))
                         {
-                            doc.InvokeMember("click");
+                            button.InvokeMember("click");
 
                             aTimer_ZlozKorekte = new System.Windows.Forms.Timer();
                             aTimer_ZlozKorekte.Tick += new EventHandler(aTimer_ZlozKorekteTick);
@@ -327,10 +327,10 @@ namespace telviRio
             HtmlElementCollection inputs = browser.Document.GetElementsByTagName("BUTTON");
             for (int i = 0; i < inputs.Count; ++i)
             {
-                var doc = inputs[i];
-                if (doc.InnerText != null && doc.InnerText.Trim().Equals("Złóż korektę"))
+                var button = inputs[i];
+                if (button.InnerText != null && button.InnerText.Trim().Equals("Złóż korektę"))
                 {
-                    doc.InvokeMember("click");
+                    button.InvokeMember("click");
                     return;
                 }
             }
