@@ -25,8 +25,7 @@ namespace telviRio
         public static DialogResult Show(string text, string caption = "Informacja", MessageBoxButtons buttons = MessageBoxButtons.OK,
                   MessageBoxIcon icon = MessageBoxIcon.Information, MessageBoxDefaultButton defaultButton = MessageBoxDefaultButton.Button1)
         {
-            var tmp = new MsgBox(text, caption, buttons, icon, defaultButton);
-            return tmp.DialogResult;
+            return new MsgBox(text, caption, buttons, icon, defaultButton).DialogResult;
         }
     }
 }
