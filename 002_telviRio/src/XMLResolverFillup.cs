@@ -64,17 +64,17 @@ namespace telviRio
                     redefinedUrl = new Uri(Config.FILLUP_SCHEMA_LOCATION + fileNameShort);
                 }
 
-                object a = null;
+                object entity = null;
 
                 try
                 {
-                    a = base.GetEntity(redefinedUrl, role, ofObjectToReturn);
+                    entity = base.GetEntity(redefinedUrl, role, ofObjectToReturn);
                 }
                 catch
                 {
                     try
                     {
-                        a = base.GetEntity(absoluteUri, role, ofObjectToReturn);
+                        entity = base.GetEntity(absoluteUri, role, ofObjectToReturn);
                     }
                     catch (Exception ex)
                     {
@@ -82,7 +82,7 @@ namespace telviRio
                     }
                 }
 
-                return a;
+                return entity;
             }
         }
 
