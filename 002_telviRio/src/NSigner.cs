@@ -519,7 +519,6 @@ namespace telviRio
         {
 
             X509Certificate2 signingCert = GetCertificates(certID);
-            string filename = FileName;
             byte[] contentBytes = File.ReadAllBytes(FileName);
 
             System.Security.Cryptography.Pkcs.ContentInfo contentInfo = new System.Security.Cryptography.Pkcs.ContentInfo(new System.Security.Cryptography.Oid("1.2.840.113549.1.7.1", "PKCS 7 Data"), contentBytes);
@@ -540,7 +539,7 @@ namespace telviRio
 
             byte[] signature = signedCms.Encode();
 
-            System.IO.File.WriteAllBytes(filename, signature);
+            System.IO.File.WriteAllBytes(FileName, signature);
         }
         #endregion
 
