@@ -146,7 +146,7 @@ public class ScriptureZusTests : IDisposable
     {
         using (var letter = new GeneralScripture2(null))
         {
-            var escape = typeof(GeneralScripture2).GetMethod("T", BindingFlags.NonPublic | BindingFlags.Instance);
+            var escape = typeof(GeneralScripture2).GetMethod("EscapeJson", BindingFlags.NonPublic | BindingFlags.Instance);
             Assert.Equal("Wiersz 1\\r\\nWiersz 2\\t\\\"C:\\\\pisma\\\"", escape.Invoke(letter, new object[] { "Wiersz 1\r\nWiersz 2\t\"C:\\pisma\"" }));
         }
     }

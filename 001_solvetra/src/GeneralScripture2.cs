@@ -541,7 +541,7 @@ namespace solvetra
             ExternalProcessRunner runner = new ExternalProcessRunner();
             foreach (String file in fileArray)
             {
-                String arg = "old_test pz_sign \"" + _paramsParser.logDirectory + "\" \"" + file + "\" \"" + T(_paramsParser.epuapLogin) + "\" \"" + passwordBase64 + "\" \"\" \"\" \"\" \"\" \"\" \"\" \"\" \"\" \"\" \"\" \"\"";
+                String arg = "old_test pz_sign \"" + _paramsParser.logDirectory + "\" \"" + file + "\" \"" + EscapeJson(_paramsParser.epuapLogin) + "\" \"" + passwordBase64 + "\" \"\" \"\" \"\" \"\" \"\" \"\" \"\" \"\" \"\" \"\" \"\"";
                 ExternalProcessResponse runnerResponse = await runner.RunProcess("solveTra.exe", arg);
                 if (runnerResponse.ExitCode != 0)
                 {
@@ -579,16 +579,16 @@ namespace solvetra
                 } while (departmentText == null || departmentUri == null || departmentUri != _paramsParser.departmentUri);
 
                 sendData = sendData.Replace("[Id]", (string)department["id"]);
-                sendData = sendData.Replace("[NazwaInstytucji]", T(departmentText));
-                sendData = sendData.Replace("[KodPocztowy]", T((string)department["ss11"]));
-                sendData = sendData.Replace("[Poczta]", T((string)department["ss12"]));
-                sendData = sendData.Replace("[Miejscowosc]", T((string)department["ss0"]));
-                sendData = sendData.Replace("[Ulica]", T((string)department["ss8"]));
-                sendData = sendData.Replace("[Budynek]", T((string)department["ss9"]));
-                sendData = sendData.Replace("[Lokal]", T((string)department["ss10"]));
-                sendData = sendData.Replace("[Wojewodztwo]", T((string)department["ss1"]));
-                sendData = sendData.Replace("[Powiat]", T((string)department["ss2"]));
-                sendData = sendData.Replace("[Gmina]", T((string)department["ss4"]));
+                sendData = sendData.Replace("[NazwaInstytucji]", EscapeJson(departmentText));
+                sendData = sendData.Replace("[KodPocztowy]", EscapeJson((string)department["ss11"]));
+                sendData = sendData.Replace("[Poczta]", EscapeJson((string)department["ss12"]));
+                sendData = sendData.Replace("[Miejscowosc]", EscapeJson((string)department["ss0"]));
+                sendData = sendData.Replace("[Ulica]", EscapeJson((string)department["ss8"]));
+                sendData = sendData.Replace("[Budynek]", EscapeJson((string)department["ss9"]));
+                sendData = sendData.Replace("[Lokal]", EscapeJson((string)department["ss10"]));
+                sendData = sendData.Replace("[Wojewodztwo]", EscapeJson((string)department["ss1"]));
+                sendData = sendData.Replace("[Powiat]", EscapeJson((string)department["ss2"]));
+                sendData = sendData.Replace("[Gmina]", EscapeJson((string)department["ss4"]));
                 sendData = sendData.Replace("[Kraj]", "");
             }
             catch (Exception)
@@ -654,10 +654,10 @@ namespace solvetra
 
             sendData = sendData.Replace("[ZalacznikiDoPisma]", attachementsToScripture);
             sendData = sendData.Replace("[Zalaczniki]", attachements);
-            sendData = sendData.Replace("[TytulPisma]", T(_paramsParser.signatureTitle));
-            sendData = sendData.Replace("[TrescPisma]", T(_paramsParser.signatureDescription));
-            sendData = sendData.Replace("[RodzajPisma]", T(_paramsParser.signatureKind));
-            sendData = sendData.Replace("[NazwaInnegoRodzajuPisma]",T(_paramsParser.signatureKindOther));
+            sendData = sendData.Replace("[TytulPisma]", EscapeJson(_paramsParser.signatureTitle));
+            sendData = sendData.Replace("[TrescPisma]", EscapeJson(_paramsParser.signatureDescription));
+            sendData = sendData.Replace("[RodzajPisma]", EscapeJson(_paramsParser.signatureKind));
+            sendData = sendData.Replace("[NazwaInnegoRodzajuPisma]",EscapeJson(_paramsParser.signatureKindOther));
 
             response = await generalFunctionsObj.readRequest("https://moj.gov.pl/nforms/api/PismoOgolneDoPodmiotuPublicznego/4.0.32/form-data", "application/json", "POST", sendData, _webView2, new String[] { "NF_WID: " + nfWid });
 
@@ -672,7 +672,7 @@ namespace solvetra
             return result;
         }
 
-        private string T(string s)
+        private string EscapeJson(string s)
         {
             if (s != null)
             {
