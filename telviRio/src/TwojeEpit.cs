@@ -46,7 +46,7 @@ namespace telviRio
         public string kwotaAktualnyRokM;
         public string kwotaNadplatyZaplatyM;
         public string imieOjcaM = "";
-        public int pz = PODPIS_KWOTA;
+        public int typAutoryzacji = PODPIS_KWOTA;
         public bool browserInfo = false;
 
         System.Windows.Forms.Timer aTimer;
@@ -246,7 +246,7 @@ namespace telviRio
             }
             else
             {
-                if (pz == PODPIS_KWOTA)
+                if (typAutoryzacji == PODPIS_KWOTA)
                 {
                     aTimer.Interval = 60000;
                 }
@@ -261,7 +261,7 @@ namespace telviRio
                 browser.Navigate("https://epit.podatki.gov.pl");
             } else
             {
-                if (NIPPESELM != null && pz == PODPIS_KWOTA)
+                if (NIPPESELM != null && typAutoryzacji == PODPIS_KWOTA)
                 {
                     aTimer.Interval = networkStream != null ? 60000 : 90000;
                 }
@@ -375,7 +375,7 @@ namespace telviRio
 
             if (browser.Url.AbsoluteUri.IndexOf("https://login.mf.gov.pl/Account/Select?ReturnUrl") == 0)
             {
-                switch (pz)
+                switch (typAutoryzacji)
                 {
                     case PODPIS_KWOTA:
                         browser.Document.GetElementById("tax-data-login-method").InvokeMember("click");
@@ -580,7 +580,7 @@ namespace telviRio
                 userConsentTimer.Start();
             }
 
-            if (pz == PODPIS_KWOTA && watchDogTimer == null && e.Url.AbsoluteUri == "https://epit.podatki.gov.pl/account/wsfed-signin")
+            if (typAutoryzacji == PODPIS_KWOTA && watchDogTimer == null && e.Url.AbsoluteUri == "https://epit.podatki.gov.pl/account/wsfed-signin")
             {
                 watchDogTimer = new System.Windows.Forms.Timer();
                 watchDogTimer.Interval = 3000; // in miliseconds
@@ -716,7 +716,7 @@ namespace telviRio
 
         public void onLogInCompleted(object sender=null, WebBrowserDocumentCompletedEventArgs e=null)
         {
-            if (pz == PODPIS_KWOTA)
+            if (typAutoryzacji == PODPIS_KWOTA)
             {
                 tryLogInTimer.Stop();
                 userConsentTimer.Stop();
@@ -968,7 +968,7 @@ namespace telviRio
             this.Controls.Add(browser);
 
             
-            if (pz == PODPIS_KWOTA)
+            if (typAutoryzacji == PODPIS_KWOTA)
             {
                 aTimer = new System.Windows.Forms.Timer();
                 aTimer.Tick += new EventHandler(aTimer_Tick);

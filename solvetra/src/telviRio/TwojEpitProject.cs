@@ -22,7 +22,7 @@ namespace telviRio
             kwotaNadplatyZaplatyM = parser.malzonek.kwotaNadplatyZaplaty;
             port = parser.port;
             if (type == "epit")
-                pz = parser.podatnik.typAutoryzacji;
+                typAutoryzacji = parser.podatnik.typAutoryzacji;
             browserInfo = type == "browser";
         }
 
